@@ -47,14 +47,6 @@ internal enum CursorShape
     ResizeDiagonalUp = 6,
 }
 
-internal enum FocusState
-{
-    Closed = 0,
-    Opening = 1,
-    Open = 2,
-    Closing = 3,
-}
-
 internal interface IBandLayout
 {
     int Count { get; }
@@ -84,13 +76,6 @@ internal enum LabelFit
     Thin = 0,
     Shorten = 1,
     Stagger = 2,
-}
-
-internal enum MarkKind
-{
-    Fill = 0,
-    Line = 1,
-    Text = 2,
 }
 
 internal enum PointerButton
