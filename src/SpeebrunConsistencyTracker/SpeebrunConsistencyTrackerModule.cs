@@ -3,6 +3,7 @@
  * Unload undoes them; CreateModMenuSection adds the tracker's rows to the pause menu.
  */
 using Celeste.Mod.SpeebrunConsistencyTracker.Integration;
+using Celeste.Mod.SpeebrunConsistencyTracker.SessionManagement;
 using FMOD.Studio;
 
 namespace Celeste.Mod.SpeebrunConsistencyTracker;
@@ -21,11 +22,14 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
 
     public override void Load()
     {
+        Srt.Load(SessionManager.OnSaveState, SessionManager.OnLoadState, SessionManager.OnClearState,
+            SessionManager.OnBeforeLoadState, SessionManager.OnUpdateTimerState);
         Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Loaded.");
     }
 
     public override void Unload()
     {
+        Srt.Unload();
         Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Unloaded.");
     }
 
