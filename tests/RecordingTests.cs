@@ -11,24 +11,15 @@ namespace Celeste.Mod.SpeebrunConsistencyTracker.Tests;
 
 public class RecordingTests
 {
-    private static TimeTicks Seconds(double s) => new((long)(s * TimeSpan.TicksPerSecond));
+    private static TimeTicks Seconds(double s) => Recorder.Seconds(s);
 
     [Fact]
     public void LoadStatesSplitsAndResetsRecordAttemptsPerSlot()
     {
-        var tool = new FakeTool { SlotName = "slot A" };
-        Srt.Tool = tool;
-        void Split(double total, bool completed = false)
-        {
-            tool.CurrentRoomTime = Seconds(total).Ticks;
-            tool.TimerCompleted = completed;
-            SessionManager.OnUpdateTimerState(false, splitAdded: true);
-        }
-        void LoadState()
-        {
-            SessionManager.OnBeforeLoadState(null);
-            SessionManager.OnLoadState(null, null);
-        }
+        var recorder = new Recorder("slot A");
+        var tool = recorder.Tool;
+        void Split(double total, bool completed = false) => recorder.Split(total, completed);
+        void LoadState() => recorder.LoadState();
 
         LoadState();
         var session = SessionManager.CurrentSession;
@@ -139,23 +130,5 @@ public class RecordingTests
         Assert.Contains("RoomTimerManager.CurrentRoomTimerData (non-public static field)", missing);
         Assert.Contains("RoomTimerManager.UpdateTimerState(Boolean) (public static void method)", missing);
         Assert.Contains("type Celeste.Mod.SpeedrunTool.RoomTimer.EndPoint", missing);
-    }
-
-    private sealed class FakeTool : ISpeedrunTool
-    {
-        public bool Available => true;
-        public string UnavailableReason => null;
-        public RoomTimerMode TimerType => RoomTimerMode.NextRoom;
-        public int NumberOfRooms => 3;
-        public long CurrentRoomTime { get; set; }
-        public bool TimerCompleted { get; set; }
-        public int SplitCount => 0;
-        public bool EndPointExists => false;
-        public bool ReachedRoomIdEndPoint => false;
-        public string RoomName => null;
-        public bool LevelCompleted => false;
-        public string SlotName { get; set; }
-        public void ExportRoomTimes() { }
-        public void Popup(string message) { }
     }
 }

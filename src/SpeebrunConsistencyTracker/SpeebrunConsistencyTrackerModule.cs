@@ -4,6 +4,7 @@
  */
 using Celeste.Mod.SpeebrunConsistencyTracker.Integration;
 using Celeste.Mod.SpeebrunConsistencyTracker.SessionManagement;
+using Celeste.Mod.SpeebrunConsistencyTracker.UI;
 using FMOD.Studio;
 
 namespace Celeste.Mod.SpeebrunConsistencyTracker;
@@ -24,13 +25,23 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
     {
         Srt.Load(SessionManager.OnSaveState, SessionManager.OnLoadState, SessionManager.OnClearState,
             SessionManager.OnBeforeLoadState, SessionManager.OnUpdateTimerState);
+        Everest.Events.Level.OnLoadLevel += OnLoadLevel;
         Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Loaded.");
     }
 
     public override void Unload()
     {
         Srt.Unload();
+        Everest.Events.Level.OnLoadLevel -= OnLoadLevel;
         Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Unloaded.");
+    }
+
+    /// <summary>Adds the tracker's HUD parts once to each level, when the level starts.</summary>
+    private static void OnLoadLevel(Level level, Player.IntroTypes playerIntro, bool isFromLoader)
+    {
+        if (!isFromLoader)
+            return;
+        level.Add(new TextOverlay());
     }
 
     /// <summary>Shows a message through SpeedrunTool's popup, or logs it when SpeedrunTool is unavailable.</summary>

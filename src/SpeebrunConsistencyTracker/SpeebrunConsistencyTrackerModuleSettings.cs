@@ -16,6 +16,8 @@ public class SpeebrunConsistencyTrackerModuleSettings : EverestModuleSettings
     public int Milliseconds { get; set; }
     public MetricOutputChoice TargetTime { get; set; } = MetricOutputChoice.Overlay;
 
+    public TimeSpan GetTargetTime() => new(0, 0, Minutes, Seconds, Milliseconds);
+
     public void SetTargetTime(TimeSpan time)
     {
         Minutes = (int)time.TotalMinutes;

@@ -141,11 +141,11 @@ public static class ModMenuOptions
             // Reuses the existing TargetTime metric flag rather than getting a setting of its own.
             TextMenu.OnOff targetTimeToggle = new(Dialog.Clean("SCT_SHOW_TARGET_LINE"),
                 MetricHelper.IsMetricEnabled(_settings.TargetTime, MetricOutput.Overlay));
-            // On writes OverlayOnly and off writes Disabled, replacing whatever output choice
+            // On writes Overlay and off writes Off, replacing whatever output choice
             // TargetTime held before. The scatter chart is cleared each time.
             targetTimeToggle.Change(v =>
             {
-                _settings.TargetTime = v ? MetricOutputChoice.OverlayOnly : MetricOutputChoice.Disabled;
+                _settings.TargetTime = v ? MetricOutputChoice.Overlay : MetricOutputChoice.Off;
                 GraphManager.ClearChart(GraphType.Scatter);
             });
             page.Add(targetTimeToggle);
