@@ -8,7 +8,7 @@ using System;
 namespace Celeste.Mod.CelesteCharts
 {
     /// <summary>A rectangle in pixels: top left at (X, Y), size Width x Height.</summary>
-    internal readonly record struct Area(float X, float Y, float Width, float Height)
+    internal record struct Area(float X, float Y, float Width, float Height)
     {
         public float Right => X + Width;
         public float Bottom => Y + Height;

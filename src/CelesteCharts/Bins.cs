@@ -102,6 +102,9 @@ internal sealed partial class Bins<T>
         All = all;
     }
 
+    /// <summary>A NaN edge, for the floating kinds; other kinds have none.</summary>
+    private static bool IsNaN(T value) => value is double d && double.IsNaN(d) || value is float f && float.IsNaN(f);
+
     /// <summary>The same bins with the top one open-ended.</summary>
     public Bins<T> WithOverflow() => new(_kind, _edges, _label, HasUnderflow, overflow: true);
 

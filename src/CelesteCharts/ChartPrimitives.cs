@@ -40,6 +40,7 @@ internal static class ChartDepth
 internal enum CursorShape
 {
     Crosshair = 0,
+    Arrow = 1,
     Move = 2,
     ResizeDiagonal = 3,
     ResizeHorizontal = 4,

@@ -29,6 +29,11 @@ internal static partial class BandEdges
         }
         return nearest;
     }
+
+    /// <summary>Where boundary <paramref name="index"/> lies: the start of that band, or the end of
+    /// the last band for index Count.</summary>
+    private static float At<TBands>(TBands bands, int index) where TBands : IBandLayout =>
+        index < bands.Count || index == 0 ? bands.BandStart(index) : bands.BandStart(index - 1) + bands.WidthOf(index - 1);
 }
 
 /// <summary>

@@ -26,7 +26,7 @@ internal enum MarkKind
 ///
 /// Coordinates are in game pixels with the origin in the top left.
 /// </summary>
-internal readonly record struct Mark(
+internal record struct Mark(
     MarkKind Kind, float X1, float Y1, float X2, float Y2, Rgba Colour, float Thickness = 1f, string Text = null,
     float Scale = 1f, float Stroke = 0f, Rgba StrokeColour = default)
 {
