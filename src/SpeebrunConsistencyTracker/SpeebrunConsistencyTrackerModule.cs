@@ -2,6 +2,7 @@
  * The mod's entry point, called by the mod loader: Load binds the parts the tracker runs on and
  * Unload undoes them; CreateModMenuSection adds the tracker's rows to the pause menu.
  */
+using Celeste.Mod.CelesteCharts;
 using Celeste.Mod.SpeebrunConsistencyTracker.Integration;
 using FMOD.Studio;
 
@@ -21,12 +22,23 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
 
     public override void Load()
     {
+        ChartLayer.Load();
+        Everest.Events.Level.OnLoadLevel += AddChartCursor;
         Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Loaded.");
     }
 
     public override void Unload()
     {
+        Everest.Events.Level.OnLoadLevel -= AddChartCursor;
+        ChartLayer.Unload();
         Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Unloaded.");
+    }
+
+    /// <summary>One chart pointer per level, drawn by the chart layer above the charts.</summary>
+    private static void AddChartCursor(Level level, Player.IntroTypes playerIntro, bool isFromLoader)
+    {
+        if (isFromLoader)
+            level.Add(ChartLayer.Add(new ChartCursor()));
     }
 
     /// <summary>Shows a message through SpeedrunTool's popup, or logs it when SpeedrunTool is unavailable.</summary>
