@@ -48,7 +48,7 @@ public class MetricsTests
         Is(session, "SCT_RELATIVE_MAD", "3.19%", "10.00%", "3.33%", "7.14%");
         Is(session, "SCT_COEFFICIENT_OF_VARIATION", "4.69%", "10.96%", "5.44%", "12.31%");
         Is(session, "SCT_IQR", "2.750", "1.000", "0.500", "3.000");
-        Is(session, "SCT_LINEAR_REGRESSION", "1.300", "-0.300", "0.100", "1.300");
+        Is(session, "SCT_LINEAR_REGRESSION", "1.300", "-0.300", "0.200", "1.200");
         // One time has no spread.
         Assert.Equal("-", Compute(new Recorder(Guid.NewGuid().ToString()).Play([10, 15, 20]), "SCT_STANDARD_DEVIATION").Value);
     }

@@ -2,6 +2,7 @@
  * The mod's entry point, called by the mod loader: Load binds the parts the tracker runs on and
  * Unload undoes them; CreateModMenuSection adds the tracker's rows to the pause menu.
  */
+using Celeste.Mod.CelesteCharts;
 using Celeste.Mod.SpeebrunConsistencyTracker.Integration;
 using Celeste.Mod.SpeebrunConsistencyTracker.SessionManagement;
 using Celeste.Mod.SpeebrunConsistencyTracker.UI;
@@ -25,6 +26,7 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
     {
         Srt.Load(SessionManager.OnSaveState, SessionManager.OnLoadState, SessionManager.OnClearState,
             SessionManager.OnBeforeLoadState, SessionManager.OnUpdateTimerState);
+        ChartLayer.Load();
         Everest.Events.Level.OnLoadLevel += OnLoadLevel;
         Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Loaded.");
     }
@@ -33,15 +35,18 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
     {
         Srt.Unload();
         Everest.Events.Level.OnLoadLevel -= OnLoadLevel;
+        ChartLayer.Unload();
         Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Unloaded.");
     }
 
-    /// <summary>Adds the tracker's HUD parts once to each level, when the level starts.</summary>
+    /// <summary>Adds the tracker's HUD parts once to each level, when the level starts: the text overlay, and one
+    /// chart pointer that the chart layer draws above the charts.</summary>
     private static void OnLoadLevel(Level level, Player.IntroTypes playerIntro, bool isFromLoader)
     {
         if (!isFromLoader)
             return;
         level.Add(new TextOverlay());
+        level.Add(ChartLayer.Add(new ChartCursor()));
     }
 
     /// <summary>Shows a message through SpeedrunTool's popup, or logs it when SpeedrunTool is unavailable.</summary>

@@ -11,8 +11,7 @@ using System.Runtime.ExceptionServices;
 
 namespace MonoMod.RuntimeDetour;
 
-public sealed class DetourConfig(string id, int? priority = null, IEnumerable<string> before = null,
-    IEnumerable<string> after = null, int subPriority = 0)
+public sealed class DetourConfig(string id, int? priority = null, int subPriority = 0)
 {
     public string Id { get; } = id;
     public int Priority { get; } = priority ?? 0;
