@@ -1,7 +1,9 @@
 /*
  * The mod's entry point, called by the mod loader: Load binds the parts the tracker runs on and
- * Unload undoes them; CreateModMenuSection adds the tracker's rows to the pause menu.
+ * Unload undoes them; CreateModMenuSection adds the tracker's rows to the pause menu. The hotkeys
+ * are checked once per level update.
  */
+using Celeste.Mod.CelesteHotkeys;
 using Celeste.Mod.SpeebrunConsistencyTracker.Integration;
 using FMOD.Studio;
 
@@ -14,6 +16,10 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
     public override Type SettingsType => typeof(SpeebrunConsistencyTrackerModuleSettings);
     public static SpeebrunConsistencyTrackerModuleSettings Settings => (SpeebrunConsistencyTrackerModuleSettings)Instance._Settings;
 
+    private static readonly HotkeySet<SpeebrunConsistencyTrackerModuleSettings> Hotkeys = new(() => Settings,
+        (new("SCT_KEYBIND_CHARTS", nameof(SpeebrunConsistencyTrackerModuleSettings.ButtonToggleCharts)), ToggleCharts),
+        (new("SCT_KEYBIND_EXPORT", nameof(SpeebrunConsistencyTrackerModuleSettings.ButtonExport)), Export));
+
     public SpeebrunConsistencyTrackerModule()
     {
         Instance = this;
@@ -21,13 +27,26 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
 
     public override void Load()
     {
+        Everest.Events.Level.OnAfterUpdate += CheckHotkeys;
         Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Loaded.");
     }
 
     public override void Unload()
     {
+        Everest.Events.Level.OnAfterUpdate -= CheckHotkeys;
         Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Unloaded.");
     }
+
+    // The pause menu and the keybind screen take the keys while the level is paused.
+    private static void CheckHotkeys(Level level)
+    {
+        if (!level.Paused)
+            Hotkeys.Update(HotkeyInput.Current());
+    }
+
+    private static void ToggleCharts() => Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Toggle charts hotkey pressed.");
+
+    private static void Export() => Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Export hotkey pressed.");
 
     /// <summary>Shows a message through SpeedrunTool's popup, or logs it when SpeedrunTool is unavailable.</summary>
     public static void PopupMessage(string message) => Srt.Tool.Popup(message);
@@ -39,5 +58,13 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
             Settings.Enabled = value;
             SaveSettings();
         }));
+        menu.Add(HotkeyMenu.OpenButton(menu, Hotkeys, new KeybindScreenText
+        {
+            HeaderId = "SCT_KEYBIND_HEADER",
+            ComboHintId = "SCT_KEYBIND_COMBO_HINT",
+            PageComboHintId = "SCT_KEYBIND_PAGE_COMBO_HINT",
+            ClearHintId = "SCT_KEYBIND_CLEAR_HINT",
+            TimeoutFormatId = "SCT_KEYBIND_TIMEOUT",
+        }, SaveSettings));
     }
 }

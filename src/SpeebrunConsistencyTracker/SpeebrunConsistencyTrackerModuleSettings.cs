@@ -1,8 +1,10 @@
 /*
  * The tracker's settings, saved by the mod loader: the switch, the target time, the export and
- * overlay choices, each metric's output, the chart colours and options, and the trajectory widget.
+ * overlay choices, the hotkeys, each metric's output, the chart colours and options, and the
+ * trajectory widget.
  */
 using Celeste.Mod.SpeebrunConsistencyTracker.Enums;
+using Microsoft.Xna.Framework.Input;
 
 namespace Celeste.Mod.SpeebrunConsistencyTracker;
 
@@ -26,6 +28,10 @@ public class SpeebrunConsistencyTrackerModuleSettings : EverestModuleSettings
     // Export
     public ExportChoice ExportMode { get; set; } = ExportChoice.Clipboard;
     public bool ExportWithSRT { get; set; }
+
+    // Hotkeys of the commands that have no other trigger
+    public ButtonBinding ButtonToggleCharts { get; set; } = new(0, Keys.F6);
+    public ButtonBinding ButtonExport { get; set; } = new(0, Keys.F7);
 
     // Text overlay
     public bool OverlayEnabled { get; set; } = true;
