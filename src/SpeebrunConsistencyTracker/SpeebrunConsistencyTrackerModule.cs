@@ -1,8 +1,10 @@
 /*
  * The mod's entry point, called by the mod loader: Load binds the parts the tracker runs on and
- * Unload undoes them; CreateModMenuSection adds the tracker's rows to the pause menu.
+ * Unload undoes them; CreateModMenuSection adds the tracker's rows to the pause menu. The hotkeys
+ * are checked once per level update.
  */
 using Celeste.Mod.CelesteCharts;
+using Celeste.Mod.CelesteHotkeys;
 using Celeste.Mod.SpeebrunConsistencyTracker.Integration;
 using Celeste.Mod.SpeebrunConsistencyTracker.SessionManagement;
 using Celeste.Mod.SpeebrunConsistencyTracker.UI;
@@ -17,6 +19,10 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
     public override Type SettingsType => typeof(SpeebrunConsistencyTrackerModuleSettings);
     public static SpeebrunConsistencyTrackerModuleSettings Settings => (SpeebrunConsistencyTrackerModuleSettings)Instance._Settings;
 
+    private static readonly HotkeySet<SpeebrunConsistencyTrackerModuleSettings> Hotkeys = new(() => Settings,
+        (new("SCT_KEYBIND_CHARTS", nameof(SpeebrunConsistencyTrackerModuleSettings.ButtonToggleCharts)), ToggleCharts),
+        (new("SCT_KEYBIND_EXPORT", nameof(SpeebrunConsistencyTrackerModuleSettings.ButtonExport)), Export));
+
     public SpeebrunConsistencyTrackerModule()
     {
         Instance = this;
@@ -28,6 +34,7 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
             SessionManager.OnBeforeLoadState, SessionManager.OnUpdateTimerState);
         ChartLayer.Load();
         Everest.Events.Level.OnLoadLevel += OnLoadLevel;
+        Everest.Events.Level.OnAfterUpdate += CheckHotkeys;
         Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Loaded.");
     }
 
@@ -36,6 +43,7 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
         Srt.Unload();
         Everest.Events.Level.OnLoadLevel -= OnLoadLevel;
         ChartLayer.Unload();
+        Everest.Events.Level.OnAfterUpdate -= CheckHotkeys;
         Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Unloaded.");
     }
 
@@ -49,6 +57,17 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
         level.Add(ChartLayer.Add(new ChartCursor()));
     }
 
+    // The pause menu and the keybind screen take the keys while the level is paused.
+    private static void CheckHotkeys(Level level)
+    {
+        if (!level.Paused)
+            Hotkeys.Update(HotkeyInput.Current());
+    }
+
+    private static void ToggleCharts() => Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Toggle charts hotkey pressed.");
+
+    private static void Export() => Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Export hotkey pressed.");
+
     /// <summary>Shows a message through SpeedrunTool's popup, or logs it when SpeedrunTool is unavailable.</summary>
     public static void PopupMessage(string message) => Srt.Tool.Popup(message);
 
@@ -59,5 +78,13 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
             Settings.Enabled = value;
             SaveSettings();
         }));
+        menu.Add(HotkeyMenu.OpenButton(menu, Hotkeys, new KeybindScreenText
+        {
+            HeaderId = "SCT_KEYBIND_HEADER",
+            ComboHintId = "SCT_KEYBIND_COMBO_HINT",
+            PageComboHintId = "SCT_KEYBIND_PAGE_COMBO_HINT",
+            ClearHintId = "SCT_KEYBIND_CLEAR_HINT",
+            TimeoutFormatId = "SCT_KEYBIND_TIMEOUT",
+        }, SaveSettings));
     }
 }
