@@ -8,6 +8,7 @@ using Celeste.Mod.CelesteHotkeys;
 using Celeste.Mod.SpeebrunConsistencyTracker.Integration;
 using Celeste.Mod.SpeebrunConsistencyTracker.SessionManagement;
 using Celeste.Mod.SpeebrunConsistencyTracker.UI;
+using Celeste.Mod.SpeebrunConsistencyTracker.Utility;
 using FMOD.Studio;
 
 namespace Celeste.Mod.SpeebrunConsistencyTracker;
@@ -66,7 +67,7 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
 
     private static void ToggleCharts() => Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Toggle charts hotkey pressed.");
 
-    private static void Export() => Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Export hotkey pressed.");
+    private static void Export() => DataExporter.Export();
 
     /// <summary>Shows a message through SpeedrunTool's popup, or logs it when SpeedrunTool is unavailable.</summary>
     public static void PopupMessage(string message) => Srt.Tool.Popup(message);
