@@ -1,4 +1,6 @@
 using Celeste.Mod.MenuTools;
+using Celeste.Mod.SpeebrunConsistencyTracker.Utility;
+using Microsoft.Xna.Framework;
 using Monocle;
 using Xunit;
 
@@ -6,6 +8,33 @@ namespace Celeste.Mod.SpeebrunConsistencyTracker.Tests;
 
 public class MenuToolsTests
 {
+    [Fact]
+    public void TimeParserReadsTheTypedFormsAndRefusesTheRest()
+    {
+        var expected = new TimeSpan(0, 0, 1, 5, 42);
+        foreach (var text in new[] { "1:05.042", "65.042" })
+        {
+            Assert.True(TimeParser.TryParseTime(text, out var time), text);
+            Assert.Equal(expected, time);
+        }
+        Assert.True(TimeParser.TryParseTime("1:05", out var whole));
+        Assert.Equal(TimeSpan.FromSeconds(65), whole);
+        Assert.True(TimeParser.TryParseTime("12:00.5", out var tenths));
+        Assert.Equal(TimeSpan.FromMilliseconds(720_500), tenths);
+
+        foreach (var text in new[] { null, "abc", "-1:05", "1:60", "1:5", "1:05.", ".5", "1:05.0421", "1:02:03", "99999999999" })
+            Assert.False(TimeParser.TryParseTime(text, out _), text);
+    }
+
+    [Fact]
+    public void HexRoundTripsAndFallsBackOnOtherText()
+    {
+        var colour = new Color(0x12, 0xAB, 0xEF);
+        Assert.Equal("12ABEF", ColorHelper.ToHex(colour));
+        Assert.Equal(colour, ColorHelper.FromHex(ColorHelper.ToHex(colour), Color.Transparent));
+        Assert.Equal(Color.Red, ColorHelper.FromHex("not a colour", Color.Red));
+    }
+
     [Fact]
     public void MenuInputBlockCountsEachUndoOnce()
     {
