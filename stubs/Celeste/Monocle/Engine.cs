@@ -3,6 +3,7 @@
  * Each update reads input (MInput), then runs the scene's BeforeUpdate, Update and AfterUpdate,
  * then the scene's end-of-frame actions; a scene set through Scene takes over after that. Each
  * draw runs the non-public RenderCore through the hooks registered on it (MonoMod stand-in).
+ * Characters typed into the window go to TextInput.
  */
 using System.Reflection;
 using Microsoft.Xna.Framework;
@@ -63,6 +64,7 @@ public class Engine : Game
         ViewHeight = Viewport.Height;
         ScreenMatrix = Matrix.CreateScale(ViewWidth / 1920f, ViewHeight / 1080f, 1f);
         Monocle.Draw.Initialize(GraphicsDevice);
+        TextInput.Initialize(this);
     }
 
     protected override void Update(GameTime gameTime)
