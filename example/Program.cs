@@ -1,7 +1,7 @@
 /*
  * The start: does the mod loader's part and no more. It registers the SpeedrunTool stand-in and
  * the mod (metadata from everest.yaml, dialog read, settings loaded, Load called), enters the
- * level and runs the game until the window closes, then unloads both.
+ * level and runs the game until the window closes, then saves their settings and unloads both.
  */
 using Celeste;
 using Celeste.Mod;
@@ -29,4 +29,7 @@ Engine.Scene = new Level();
 game.Run();
 
 foreach (var module in modules.Reverse())
+{
+    module.SaveSettings();
     module.Unload();
+}

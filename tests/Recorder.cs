@@ -67,7 +67,8 @@ internal sealed class Recorder
         public string RoomName => null;
         public bool LevelCompleted => false;
         public string SlotName { get; set; }
-        public void ExportRoomTimes() { }
+        public int RoomTimeExports;
+        public void ExportRoomTimes() => RoomTimeExports++;
         public void Popup(string message) { }
     }
 }
