@@ -81,6 +81,17 @@ public class SpeebrunConsistencyTrackerModuleSettings : EverestModuleSettings
     public int ChartOpacity { get; set; } = 60;
     public int TimeLossThresholdMs { get; set; } = 102;
 
+    // Charts the overlay shows
+    public bool ChartScatterEnabled { get; set; } = true;
+    public bool ChartRoomHistogramEnabled { get; set; } = true;
+    public bool ChartSegmentHistogramEnabled { get; set; } = true;
+    public bool ChartDnfPercentEnabled { get; set; } = true;
+    public bool ChartProblemRoomsEnabled { get; set; } = true;
+    public bool ChartTimeLossEnabled { get; set; } = true;
+    public bool ChartRunTrajectoryEnabled { get; set; } = true;
+    public bool ChartBoxPlotEnabled { get; set; } = true;
+    public bool ChartHistogramWallEnabled { get; set; } = true;
+
     // Chart options the charts remember
     public bool ChartScatterRelative { get; set; }
     public bool ChartBoxPlotRelative { get; set; }

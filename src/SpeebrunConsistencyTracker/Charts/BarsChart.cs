@@ -204,11 +204,11 @@ internal sealed class BarsChart : SketchChart
 
         var colours = new[]
         {
-            ChartPalette.Current.PrimaryFill.ToRgba(),
-            ChartPalette.Current.SecondaryFill.ToRgba()
+            GameCanvas.ToRgba(ChartPalette.Current.PrimaryFill),
+            GameCanvas.ToRgba(ChartPalette.Current.SecondaryFill)
         };
         var labelStyle = style;
-        var small = style.Small();
+        var small = SctChartStyle.Small(style);
 
         if (_shape == Shape.GroupedTime)
         {
@@ -240,7 +240,7 @@ internal sealed class BarsChart : SketchChart
 
         DrawAxisLines(false);
         Paint.BandLabels(Scrolled, _bands, _labels, Plot.Bottom, labelStyle,
-            Columns.Scrolls ? LabelFit.Wrap : LabelFit.Shrink);
+            Columns.Scrolls ? LabelFit.Stagger : LabelFit.Shorten);
 
         var names = new[] { _primaryLabel, _secondaryLabel };
         // The legend's right edge lines up with the plot's right edge, below the band labels.
@@ -268,7 +268,7 @@ internal sealed class BarsChart : SketchChart
         var values = new T[Count];
         for (var i = 0; i < Count; i++)
         {
-            var band = _bands.Within(i, 2, InnerFill);
+            var band = Bands.Within(_bands, i, 2, InnerFill);
             _primaryBar[i] = Paint.Bar(band, 0, baseline, y.At(primary[i]));
             _secondaryBar[i] = Paint.Bar(band, 1, baseline, y.At(secondary[i]));
 

@@ -127,7 +127,7 @@ internal sealed class BoxChart : RoomColumnsChart
         long median = MetricHelper.ComputePercentile(sorted, 50).Ticks;
         long q3 = MetricHelper.ComputePercentile(sorted, 75).Ticks;
 
-        return new Column(min, q1, median, q3, max, new BoxMarks(at(min), at(q1), at(median), at(q3), at(max)));
+        return new Column(min, q1, median, q3, max, new BoxMarks(at(min), at(q1), at(median), at(q3), at(max), []));
     }
 
     /// <summary>

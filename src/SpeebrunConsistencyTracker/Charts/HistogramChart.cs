@@ -165,7 +165,7 @@ internal sealed class HistogramChart : SketchChart
             labels[i] = Plot.Bottom - _y.At(lengths[i]) > 20f ? _counts.Counts[i].ToString() : "";
         }
         Paint.YAxis(Sketch, Plot, _y.Ticks(MaxYTicks), style);
-        Paint.Bars(Sketch, _bands, _y, lengths, 0, fill.ToRgba());
+        Paint.Bars(Sketch, _bands, _y, lengths, 0, GameCanvas.ToRgba(fill));
         Paint.BarValues(Sketch, _bands, _y, lengths, 0, labels, small, 3f);
         DrawAxisLines(false);
         // Lift every other edge label so adjacent labels do not crowd
@@ -190,7 +190,7 @@ internal sealed class HistogramChart : SketchChart
         // bins.
         Scale<long> axis = new(Durations.Times, _bins.All[0].Lower, _bins.All[^1].Upper,
             _bands.BandStart(0), _bands.BandStart(count - 1) + _bands.Width);
-        Rgba targetColor = ChartPalette.Current.Target.ToRgba();
+        Rgba targetColor = GameCanvas.ToRgba(ChartPalette.Current.Target);
         List<string> names = new();
         List<Rgba> colors = new();
         if (MedianOn)

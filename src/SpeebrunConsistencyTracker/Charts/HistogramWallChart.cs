@@ -45,7 +45,7 @@ internal sealed class HistogramWallChart : SketchChart {
     /// _focus.Item stays 3.
     /// </summary>
     int OpenItem => _stepped >= 0 ? _stepped : _focus.Item;
-    ScrollView _view = new(49, shadeAbove: false);
+    ScrollView _view = new(49);
     FocusTransition _focus = new();
     int _stepped = -1;
 
@@ -106,7 +106,7 @@ internal sealed class HistogramWallChart : SketchChart {
     // Built on first open only, from the same columns.
     HistogramChart Full(int tile) => _full[tile]
         ??= new(tile == SegmentTile ? _segmentTitle : _names[tile], [.. _sorted[tile]],
-                segmentTile: tile == SegmentTile, target: tile == SegmentTile ? _target : null);
+                isSegment: tile == SegmentTile, target: tile == SegmentTile ? _target : null);
 
     protected override void Build(ChartStyle style) {
         // Both sketches are created once and reused; content is cleared on every build, and _over
@@ -133,7 +133,7 @@ internal sealed class HistogramWallChart : SketchChart {
         // For example, 3 rows of 100 with the 14 gutter need 328.
         float contentHeight = rows * tileHeight + (rows - 1) * Gutter;
         _plan = new(PerRow, rows, tileWidth, tileHeight, Gutter, contentHeight,
-            overflows: contentHeight > _window.Height);
+            Overflows: contentHeight > _window.Height);
         // Centres the grid inside the width left after the scroll bar's lane.
         _left = MathF.Round(_window.X + (usable - _plan.ContentWidth) / 2f);
         _view.Resize(_window, _plan.ContentHeight);
@@ -163,7 +163,7 @@ internal sealed class HistogramWallChart : SketchChart {
         _content.Text(_names[tile], area.X + 8f, area.Y + 4f,
             style.Label with { Colour = GameCanvas.ToRgba(segment ? palette.Segment : palette.Room) });
         _content.Text(HistogramChart.RunCount(sorted.Length, segment), area.Right - 8f, area.Y + 4f,
-            small, halign: 1f);
+            small, alignX: 1f);
         float titleSkip = _content.LineHeight(style.Label) + 10f;
         float axisSkip = _content.LineHeight(small) + 6f;
         var plot = area.Inset(8f, titleSkip, 8f, axisSkip);
@@ -185,7 +185,7 @@ internal sealed class HistogramWallChart : SketchChart {
         // itself.
         var (bins, counts) = HistogramChart.BinsOf(sorted);
         double[] heights = [.. counts.Counts.Select(c => (double)c)];
-        Paint.SparkBars(_content, plot, Numbers.Integers, heights, floor: 0,
+        Paint.SparkBars(_content, plot, Numbers.Integers, heights, min: 0,
             max: Math.Max(1, counts.Tallest),
             colour: GameCanvas.ToRgba(segment ? palette.SegmentFill : palette.RoomFill));
         var times = Durations.Times;
@@ -194,11 +194,11 @@ internal sealed class HistogramWallChart : SketchChart {
         float median = MathF.Round(x.At(MetricHelper.ComputePercentile(sorted, 50).Ticks));
         // The median line is clamped so that one falling on the right edge still draws inside the
         // plot.
-        _content.Fill(new(Math.Min(median, plot.Right - 1f), plot.Y, width: 1f, plot.Height),
+        _content.Fill(new(Math.Min(median, plot.Right - 1f), plot.Y, Width: 1f, plot.Height),
             Rgba.White.Times(0.8f));
         _content.Text(new TimeTicks(bins.All[0].Lower).ToString(), plot.X, plot.Bottom + 3f, small);
         _content.Text(new TimeTicks(bins.All[^1].Upper).ToString(), plot.Right,
-            plot.Bottom + 3f, small, halign: 1f);
+            plot.Bottom + 3f, small, alignX: 1f);
     }
 
     // One room against the shared scale; runs past either end are shown as counts.
@@ -227,15 +227,15 @@ internal sealed class HistogramWallChart : SketchChart {
         }
         // The shared zero, where every room is measured from.
         float atZero = MathF.Round(AtValue(0));
-        _content.Fill(new(Math.Min(atZero, plot.Right - 1f), plot.Y, width: 1f, plot.Height),
+        _content.Fill(new(Math.Min(atZero, plot.Right - 1f), plot.Y, Width: 1f, plot.Height),
             Rgba.White.Times(0.8f));
         // low and high are the runs the axis left outside its range on either side.
         if (low > 0)
             _content.Text($"< {low}", plot.X, plot.Y, small);
         if (high > 0)
-            _content.Text($"{high} >", plot.Right, plot.Y, small, halign: 1f);
+            _content.Text($"{high} >", plot.Right, plot.Y, small, alignX: 1f);
         _content.Text(AxisLabel(_axis.Min), plot.X, plot.Bottom + 3f, small);
-        _content.Text(AxisLabel(_axis.Max), plot.Right, plot.Bottom + 3f, small, halign: 1f);
+        _content.Text(AxisLabel(_axis.Max), plot.Right, plot.Bottom + 3f, small, alignX: 1f);
     }
 
     // The axis reads the scale it plots in — a percentage for relative, a delta otherwise.

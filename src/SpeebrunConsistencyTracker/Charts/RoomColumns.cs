@@ -4,7 +4,6 @@
  */
 using System.Collections.Generic;
 using System.Linq;
-using Celeste.Mod.SpeebrunConsistencyTracker.Domain.Rooms;
 using Celeste.Mod.SpeebrunConsistencyTracker.Domain.Time;
 
 namespace Celeste.Mod.SpeebrunConsistencyTracker.Charts;

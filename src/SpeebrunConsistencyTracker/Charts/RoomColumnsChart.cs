@@ -15,7 +15,6 @@ using Celeste.Mod.SpeebrunConsistencyTracker.Entities;
 using Celeste.Mod.SpeebrunConsistencyTracker.Metrics;
 using Celeste.Mod.SpeebrunConsistencyTracker.Utility;
 using Microsoft.Xna.Framework;
-using MonoMod.Utils;
 
 namespace Celeste.Mod.SpeebrunConsistencyTracker.Charts;
 
@@ -286,7 +285,7 @@ internal abstract class RoomColumnsChart : SketchChart {
             ends[i] = i < Rooms ? "" : Dialog.Clean("SCT_CHART_SEGMENT");
 
         Sketch rooms = Scrolled;
-        Paint.BandLabels(rooms, Bands.Scrolling, labels, Plot.Bottom, style, Columns.Scrolls ? LabelFit.Shorten : LabelFit.Visible);
+        Paint.BandLabels(rooms, Bands.Scrolling, labels, Plot.Bottom, style, Columns.Scrolls ? LabelFit.Shorten : LabelFit.Thin);
         Sketch segment = Sketch;
         // When the columns scroll, the segment is labelled inside its own fixed area on the
         // unscrolled sketch; otherwise it is labelled as the last band with staggered placement.

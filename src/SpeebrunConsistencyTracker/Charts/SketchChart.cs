@@ -10,7 +10,7 @@ using System;
 using Celeste.Mod.CelesteCharts;
 using Celeste.Mod.SpeebrunConsistencyTracker.Entities;
 using Celeste.Mod.SpeebrunConsistencyTracker.Export;
-using Celeste.Mod.SpeebrunConsistencyTracker.Settings;
+using Celeste.Mod.SpeebrunConsistencyTracker.Utility;
 using Microsoft.Xna.Framework;
 
 namespace Celeste.Mod.SpeebrunConsistencyTracker.Charts;
