@@ -105,4 +105,5 @@ public class SpeebrunConsistencyTrackerModuleSettings : EverestModuleSettings
     public bool TrajectoryWidget { get; set; }
     public int TrajectoryWidgetOpacity { get; set; } = 80;
     public bool TrajectoryWidgetDelta { get; set; } = true;
+    public string TrajectoryWidgetPlacement { get; set; } = "";
 }

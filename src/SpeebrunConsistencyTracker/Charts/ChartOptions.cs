@@ -37,6 +37,9 @@ internal static class ChartOptions
 
     public static bool TrajectoryWidget { get => Settings.TrajectoryWidget; set => Save(Settings.TrajectoryWidget != value, () => Settings.TrajectoryWidget = value); }
 
+    /// <summary>The widget's corner, insets and size, as WidgetPlacement writes them.</summary>
+    public static string TrajectoryWidgetPlacement { get => Settings.TrajectoryWidgetPlacement; set => Save(Settings.TrajectoryWidgetPlacement != value, () => Settings.TrajectoryWidgetPlacement = value); }
+
     public static WallScale WallScale { get => Settings.ChartWallScale; set => Save(Settings.ChartWallScale != value, () => Settings.ChartWallScale = value); }
 
     public static bool HelpOpen { get => Settings.ChartHelpOpen; set => Save(Settings.ChartHelpOpen != value, () => Settings.ChartHelpOpen = value); }

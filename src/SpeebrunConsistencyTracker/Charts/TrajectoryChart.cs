@@ -1273,9 +1273,10 @@ internal sealed partial class TrajectoryChart : SketchChart {
     }
 
     /// <summary>
-    /// Leaving the chart clears the base chart's pins and this chart's own.
+    /// Leaving the chart clears the base chart's pins and this chart's own, and ends the widget's
+    /// placing, which only this chart's Edit toggle can end otherwise.
     /// </summary>
-    internal override void OnLeft() { Pins.Clear(); ClearPins(); }
+    internal override void OnLeft() { Pins.Clear(); ClearPins(); TrajectoryWidget.Placing = false; }
 
     public override void ClearPins() {
         // The hover is cleared too, so nothing stays lit.
