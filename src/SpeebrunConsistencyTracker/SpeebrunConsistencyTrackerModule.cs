@@ -5,6 +5,7 @@
  */
 using Celeste.Mod.CelesteCharts;
 using Celeste.Mod.CelesteHotkeys;
+using Celeste.Mod.SpeebrunConsistencyTracker.Charts;
 using Celeste.Mod.SpeebrunConsistencyTracker.Integration;
 using Celeste.Mod.SpeebrunConsistencyTracker.SessionManagement;
 using Celeste.Mod.SpeebrunConsistencyTracker.UI;
@@ -48,13 +49,14 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
         Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Unloaded.");
     }
 
-    /// <summary>Adds the tracker's HUD parts once to each level, when the level starts: the text overlay, and one
-    /// chart pointer that the chart layer draws above the charts.</summary>
+    /// <summary>Adds the tracker's HUD parts once to each level, when the level starts: the text overlay, the
+    /// charts' surface, and one chart pointer that the chart layer draws above the charts.</summary>
     private static void OnLoadLevel(Level level, Player.IntroTypes playerIntro, bool isFromLoader)
     {
         if (!isFromLoader)
             return;
         level.Add(new TextOverlay());
+        level.Add(ChartLayer.Add(new ChartSurface()));
         level.Add(ChartLayer.Add(new ChartCursor()));
     }
 
@@ -65,7 +67,7 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
             Hotkeys.Update(HotkeyInput.Current());
     }
 
-    private static void ToggleCharts() => Logger.Log(LogLevel.Info, nameof(SpeebrunConsistencyTracker), "Toggle charts hotkey pressed.");
+    private static void ToggleCharts() => GraphManager.Toggle();
 
     private static void Export() => DataExporter.Export();
 

@@ -1,6 +1,7 @@
 /*
  * A HUD entity that, on each render while the mod is enabled and a session is running, draws the
- * charts at the trajectory widget's fade and then draws the widget on top.
+ * charts at the trajectory widget's fade and then draws the widget on top; on each update it runs
+ * the chart overlay's controls.
  */
 using Celeste;
 using Celeste.Mod.CelesteCharts;
@@ -20,6 +21,13 @@ internal sealed class ChartSurface : Entity
 
         // A very low depth makes it render in front of other entities in the same layer.
         Depth = -900_000;
+    }
+
+    public override void Update()
+    {
+        base.Update();
+        if (SpeebrunConsistencyTrackerModule.Settings.Enabled && SessionManager.CurrentSession is not null)
+            GraphManager.Update();
     }
 
     public override void Render()

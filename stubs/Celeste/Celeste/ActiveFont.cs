@@ -8,15 +8,13 @@ using Monocle;
 
 namespace Monocle
 {
-    public sealed class PixelFont(string face)
+    public sealed class PixelFont
     {
-        public string Face { get; } = face;
     }
 
     public sealed class PixelFontSize(SpriteFontBase font)
     {
         internal SpriteFontBase Font { get; } = font;
-        public float Size => Font.FontSize;
         public float LineHeight => Font.LineHeight;
         public Vector2 Measure(string text) => string.IsNullOrEmpty(text) ? Vector2.Zero : Font.MeasureString(text);
     }
@@ -26,11 +24,11 @@ namespace Celeste
 {
     public static class ActiveFont
     {
-        public const string FontPath = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+        private const string FontPath = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
 
         private static PixelFontSize _size;
 
-        public static PixelFont Font { get; } = new("DejaVu Sans");
+        public static PixelFont Font { get; } = new();
         public static float BaseSize => 64f;
 
         public static PixelFontSize FontSize

@@ -66,14 +66,14 @@ public class Level : Scene
     }
 
     /// <summary>Moves the player into another room, as a room transition does.</summary>
-    public void TransitionTo(string room)
+    private void TransitionTo(string room)
     {
         Session.Level = room;
         Mod.Logger.Log(Mod.LogLevel.Info, "Level", $"Entered room {room}");
         Mod.Everest.Events.Level.LoadLevel(this, Player.IntroTypes.Transition, isFromLoader: false);
     }
 
-    public void Pause()
+    private void Pause()
     {
         if (Paused)
             return;
@@ -92,7 +92,7 @@ public class Level : Scene
         Audio.Play("event:/ui/game/pause");
     }
 
-    public void Unpause()
+    private void Unpause()
     {
         if (!Paused)
             return;

@@ -18,7 +18,7 @@ public class TextMenu : Entity
     public int Selection { get; set; } = -1;
     public bool Focused { get; set; } = true;
     public float Alpha { get; set; } = 1f;
-    public float ItemSpacing { get; set; } = 4f;
+    private const float ItemSpacing = 4f;
     public Vector2 Position { get; set; } = new(960f, 540f);
     public Action OnESC;
     public Action OnCancel;
@@ -47,13 +47,12 @@ public class TextMenu : Entity
         return this;
     }
 
-    public TextMenu Insert(int index, Item item)
+    private void Insert(int index, Item item)
     {
         Items.Insert(index, item);
         item.Container = this;
         if (Selection >= index)
             Selection++;
-        return this;
     }
 
     public void Remove(Item item)
@@ -75,20 +74,14 @@ public class TextMenu : Entity
 
     public int IndexOf(Item item) => Items.IndexOf(item);
 
-    public int FirstPossibleSelection => Items.FindIndex(i => i.Hoverable);
-
-    public void FirstSelection() => Selection = FirstPossibleSelection;
-
-    public void MoveSelection(int direction)
+    private void MoveSelection(int direction)
     {
         for (var i = Selection + direction; i >= 0 && i < Items.Count; i += direction)
         {
             if (Items[i].Hoverable)
             {
-                Current?.OnLeave?.Invoke();
                 Selection = i;
                 Audio.Play("event:/ui/main/rollover_" + (direction < 0 ? "up" : "down"));
-                Current.OnEnter?.Invoke();
                 return;
             }
         }
@@ -156,8 +149,6 @@ public class TextMenu : Entity
         public bool Selectable;
         public bool Visible = true;
         public bool Disabled;
-        public Action OnEnter;
-        public Action OnLeave;
         public string ConfirmSfx = "event:/ui/main/button_select";
 
         public bool Hoverable => Selectable && Visible && !Disabled;
@@ -220,28 +211,23 @@ public class TextMenu : Entity
 
     public class Header(string title) : Item
     {
-        public string Title = title;
-
-        public override float LeftWidth() => ActiveFont.Measure(Title).X * 2f;
+        public override float LeftWidth() => ActiveFont.Measure(title).X * 2f;
         public override float Height() => ActiveFont.LineHeight * 2f;
 
         public override void Render(Vector2 position, bool highlighted) =>
-            ActiveFont.DrawOutline(Title, position + new Vector2(Container.Width / 2f, 0f), new Vector2(0.5f, 0.5f),
+            ActiveFont.DrawOutline(title, position + new Vector2(Container.Width / 2f, 0f), new Vector2(0.5f, 0.5f),
                 Vector2.One * 2f, Color.Gray * Container.Alpha, 2f, Shadow(Container.Alpha));
     }
 
     public class SubHeader(string title, bool topPadding = true) : Item
     {
-        public string Title = title;
-        public bool TopPadding = topPadding;
-
-        public override float LeftWidth() => ActiveFont.Measure(Title).X * 0.6f;
-        public override float Height() => ActiveFont.LineHeight * 0.6f + (TopPadding ? 48f : 0f);
+        public override float LeftWidth() => ActiveFont.Measure(title).X * 0.6f;
+        public override float Height() => ActiveFont.LineHeight * 0.6f + (topPadding ? 48f : 0f);
 
         public override void Render(Vector2 position, bool highlighted)
         {
             var top = position - new Vector2(0f, Height() / 2f);
-            ActiveFont.DrawOutline(Title, top + new Vector2(0f, Height() - ActiveFont.LineHeight * 0.3f),
+            ActiveFont.DrawOutline(title, top + new Vector2(0f, Height() - ActiveFont.LineHeight * 0.3f),
                 new Vector2(0f, 0.5f), Vector2.One * 0.6f, Color.Gray * Container.Alpha, 2f, Shadow(Container.Alpha));
         }
     }
@@ -249,7 +235,7 @@ public class TextMenu : Entity
     public class Button : Item
     {
         public string Label;
-        public Action OnPressed;
+        private Action _pressed;
 
         public Button(string label)
         {
@@ -259,14 +245,14 @@ public class TextMenu : Entity
 
         public Button Pressed(Action action)
         {
-            OnPressed = action;
+            _pressed = action;
             return this;
         }
 
         public override void ConfirmPressed()
         {
             Audio.Play(ConfirmSfx);
-            OnPressed?.Invoke();
+            _pressed?.Invoke();
         }
 
         public override float LeftWidth() => ActiveFont.Measure(Label).X;
@@ -280,8 +266,7 @@ public class TextMenu : Entity
     {
         public string Label;
         public int Index;
-        public int PreviousIndex;
-        public Action<T> OnValueChange;
+        private Action<T> _change;
         public List<Tuple<string, T>> Values = new();
 
         public Option(string label)
@@ -294,13 +279,13 @@ public class TextMenu : Entity
         {
             Values.Add(Tuple.Create(label, value));
             if (selected)
-                PreviousIndex = Index = Values.Count - 1;
+                Index = Values.Count - 1;
             return this;
         }
 
         public Option<T> Change(Action<T> action)
         {
-            OnValueChange = action;
+            _change = action;
             return this;
         }
 
@@ -320,10 +305,9 @@ public class TextMenu : Entity
             var next = Index + step;
             if (next < 0 || next >= Values.Count)
                 return;
-            PreviousIndex = Index;
             Index = next;
             Audio.Play(step < 0 ? "event:/ui/main/button_toggle_off" : "event:/ui/main/button_toggle_on");
-            OnValueChange?.Invoke(Values[Index].Item2);
+            _change?.Invoke(Values[Index].Item2);
         }
 
         public override float LeftWidth() => ActiveFont.Measure(Label).X + 32f;

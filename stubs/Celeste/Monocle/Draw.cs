@@ -11,7 +11,7 @@ namespace Monocle;
 public static class Draw
 {
     public static SpriteBatch SpriteBatch { get; private set; }
-    public static Texture2D Pixel { get; private set; }
+    private static Texture2D Pixel { get; set; }
 
     internal static void Initialize(GraphicsDevice device)
     {

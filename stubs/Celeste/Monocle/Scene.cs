@@ -16,7 +16,6 @@ public class Scene
     public EntityList Entities { get; }
     public Tracker Tracker { get; } = new();
     public bool Paused { get; set; }
-    public float TimeActive { get; private set; }
     public event Action OnEndOfFrame;
 
     private static readonly MethodInfo BeforeUpdateMethod =
@@ -42,12 +41,7 @@ public class Scene
     public void BeforeUpdate() =>
         Detours.Run(BeforeUpdateMethod, args => { ((Scene)args[0]).BeforeUpdateBody(); return null; }, this);
 
-    private void BeforeUpdateBody()
-    {
-        if (!Paused)
-            TimeActive += Engine.DeltaTime;
-        Entities.UpdateLists();
-    }
+    private void BeforeUpdateBody() => Entities.UpdateLists();
 
     public virtual void Update()
     {
