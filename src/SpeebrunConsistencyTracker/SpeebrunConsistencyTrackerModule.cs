@@ -7,6 +7,7 @@ using Celeste.Mod.CelesteCharts;
 using Celeste.Mod.CelesteHotkeys;
 using Celeste.Mod.SpeebrunConsistencyTracker.Charts;
 using Celeste.Mod.SpeebrunConsistencyTracker.Integration;
+using Celeste.Mod.SpeebrunConsistencyTracker.Menu;
 using Celeste.Mod.SpeebrunConsistencyTracker.SessionManagement;
 using Celeste.Mod.SpeebrunConsistencyTracker.UI;
 using Celeste.Mod.SpeebrunConsistencyTracker.Utility;
@@ -81,6 +82,10 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
             Settings.Enabled = value;
             SaveSettings();
         }));
+        menu.Add(new TextMenu.Button(Dialog.Clean("SCT_EXPORT_SUBMENU")).Pressed(() => ModMenuOptions.OpenExportPage(menu)));
+        menu.Add(new TextMenu.Button(Dialog.Clean("SCT_GRAPH_OVERLAY")).Pressed(() => ModMenuOptions.OpenChartsPage(menu)));
+        menu.Add(new TextMenu.Button(Dialog.Clean("SCT_TEXT_OVERLAY")).Pressed(() => ModMenuOptions.OpenOverlayPage(menu)));
+        menu.Add(new TextMenu.Button(Dialog.Clean("SCT_TARGET_TIME")).Pressed(() => ModMenuOptions.OpenTargetTimeEntry(menu)));
         menu.Add(HotkeyMenu.OpenButton(menu, Hotkeys, new KeybindScreenText
         {
             HeaderId = "SCT_KEYBIND_HEADER",
@@ -89,5 +94,7 @@ public class SpeebrunConsistencyTrackerModule : EverestModule
             ClearHintId = "SCT_KEYBIND_CLEAR_HINT",
             TimeoutFormatId = "SCT_KEYBIND_TIMEOUT",
         }, SaveSettings));
+        // The pages' rows write the settings as they change; closing the menu saves them.
+        menu.OnClose += SaveSettings;
     }
 }

@@ -47,7 +47,7 @@ public static class ModMenuOptions
         return page;
     }
 
-    private static void OpenExportPage(TextMenu menu)
+    internal static void OpenExportPage(TextMenu menu)
     {
         Mod.MenuTools.TextMenuPage page = NewPage(menu, "SCT_EXPORT_SUBMENU");
 
@@ -96,7 +96,7 @@ public static class ModMenuOptions
         page.Enter();
     }
 
-    private static void OpenChartsPage(TextMenu menu)
+    internal static void OpenChartsPage(TextMenu menu)
     {
         Mod.MenuTools.TextMenuPage page = NewPage(menu, "SCT_GRAPH_OVERLAY");
             var presetList = new List<(string, Microsoft.Xna.Framework.Color)>();
@@ -322,7 +322,7 @@ public static class ModMenuOptions
     /// <summary>
     /// Opens the typed target time entry over the menu; the menu regains focus when the entry closes.
     /// </summary>
-    private static void OpenTargetTimeEntry(TextMenu menu)
+    internal static void OpenTargetTimeEntry(TextMenu menu)
     {
         // The menu loses focus so keys go to the entry, and the close callback gives focus back.
         Celeste.Audio.Play("event:/ui/main/savefile_rename_start");
@@ -351,7 +351,7 @@ public static class ModMenuOptions
         scene.OnEndOfFrame += () => scene.Entities.UpdateLists();
     }
 
-    private static void OpenOverlayPage(TextMenu menu)
+    internal static void OpenOverlayPage(TextMenu menu)
     {
         Mod.MenuTools.TextMenuPage page = NewPage(menu, "SCT_TEXT_OVERLAY");
 
