@@ -115,7 +115,8 @@ internal static class GraphManager
     {
         if (!IsOpen || Shown is not { } chart)
             return;
-        GraphInteraction interaction = GraphInteractivity.Update(chart);
+        // While the trajectory widget is being placed, the mouse is the widget's.
+        GraphInteraction interaction = GraphInteractivity.Update(chart, mouseTaken: TrajectoryWidget.Editing);
         if (interaction.DeleteRequested)
         {
             DeletePinnedRuns(chart, _session);

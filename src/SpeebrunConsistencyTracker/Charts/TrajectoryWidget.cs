@@ -1,9 +1,10 @@
 /*
  * The live trajectory while playing: the current session's runs against the trajectory chart's
  * reference, in a small resizable box on the HUD, the latest attempt in its own colour as it goes.
- * ChartSurface calls Render once a frame, after the charts. The chart's Edit toggle sets Placing;
- * while the widget is edited it takes the game's pointer through its LiveWidget, the charts fade
- * back so it can be seen, and a placement that lands is saved in the settings.
+ * ChartSurface calls Render once a frame, after the charts; over the open charts it shows only while
+ * it is being placed. The chart's Edit toggle sets Placing; while the widget is edited it takes the
+ * game's pointer through its LiveWidget, the charts fade back so it can be seen, and a placement
+ * that lands is saved in the settings.
  */
 using System;
 using Celeste.Mod.CelesteCharts;
@@ -60,7 +61,8 @@ internal static class TrajectoryWidget
 
     public static void Render()
     {
-        if (!ChartOptions.TrajectoryWidget)
+        // Over the open charts it would hide them, so it shows there only while being placed.
+        if (!ChartOptions.TrajectoryWidget || (GraphManager.IsOpen && !Editing))
             return;
         PracticeSession session = SessionManager.CurrentSession;
 
