@@ -2,14 +2,14 @@
  * The chart overlay. Its hotkey opens and closes it over the level; it shows one chart at a time,
  * from one slot per enabled chart type in GraphType order (the room histogram has one slot per
  * room). A slot's chart is built from the current session when it is first shown, and built again
- * once the session has changed, taking over the view (hidden columns, pins, scroll) of the chart it
- * replaces. Each frame the shown chart's interaction either steps to the next or previous slot,
- * unless the chart steps itself, or deletes the pinned runs from the session.
+ * once the session has recorded or deleted something, taking over the view (hidden columns, pins,
+ * scroll) of the chart it replaces; another slot's session starts them afresh. Each frame the
+ * shown chart's interaction either steps to the next or previous slot, unless the chart steps
+ * itself, or deletes the pinned runs from the session.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Celeste.Mod.SpeebrunConsistencyTracker.Domain.Attempts;
 using Celeste.Mod.SpeebrunConsistencyTracker.Domain.Sessions;
 using Celeste.Mod.SpeebrunConsistencyTracker.Domain.Time;
 using Celeste.Mod.SpeebrunConsistencyTracker.Entities;
@@ -91,11 +91,9 @@ internal static class GraphManager
             if (session != _session)
             {
                 // Another slot's session: the old charts' attempts and rooms mean nothing here.
-                bool had = _session != null;
                 _session = session;
+                Charts.Clear();
                 RebuildEnabledSlots();
-                foreach ((GraphType, int) key in Charts.Keys.ToList())
-                    Charts[key] = (Charts[key].Chart, had ? -1 : Charts[key].Revision);
             }
             if (session is null || Slots.Count == 0)
                 return null;
@@ -104,7 +102,7 @@ internal static class GraphManager
                 return built.Chart;
             BaseChartOverlay chart = Build(slot.Item1, slot.Item2, session);
             if (built.Chart != null)
-                chart.Replace(built.Chart, renumbered: built.Revision < 0);
+                chart.Replace(built.Chart, renumbered: false);
             Charts[slot] = (chart, session.Revision);
             return chart;
         }
@@ -212,8 +210,11 @@ internal static class GraphManager
     private static BarsChart.Retuned SlowRuns(PracticeSession session, List<List<TimeTicks>> roomTimes, int frames)
     {
         long threshold = TimeSpan.FromMilliseconds(frames * BarsChart.FrameMs).Ticks;
-        List<double> slow = [.. roomTimes.Select((times, r) => times.Count == 0 ? 0d :
-            Percent(times.Count(t => t.Ticks - times.Min().Ticks > threshold), session.TotalAttemptsPerRoom.GetValueOrDefault(r)))];
+        List<double> slow = [.. roomTimes.Select((times, r) =>
+        {
+            long best = times.Count == 0 ? 0 : times.Min().Ticks;
+            return (double)Percent(times.Count(t => t.Ticks - best > threshold), session.TotalAttemptsPerRoom.GetValueOrDefault(r));
+        })];
         return new(DialogText.Format("SCT_CHART_PROBLEM_TITLE_FMT", BarsChart.ThresholdText(frames)), slow,
             DialogText.Format("SCT_CHART_SLOW_FMT", BarsChart.ThresholdText(frames)));
     }

@@ -11,7 +11,6 @@ namespace Monocle
     {
         public Keys Key { get; } = key;
         public bool Check => MInput.Keyboard.Check(Key);
-        public bool Pressed => MInput.Keyboard.Pressed(Key);
     }
 }
 

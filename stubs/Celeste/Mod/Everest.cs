@@ -4,7 +4,6 @@
  * Saves/modsettings-<Name>.celeste in the working folder, ButtonBinding, and Logger (to stdout).
  */
 using Microsoft.Xna.Framework.Input;
-using Monocle;
 using YamlDotNet.Serialization;
 
 namespace Celeste.Mod;
@@ -102,14 +101,6 @@ public sealed class ButtonBinding
             Buttons.Add(button);
         Keys.AddRange(keys);
     }
-
-    /// <summary>Any of its keys or buttons went down this frame.</summary>
-    [YamlIgnore]
-    public bool Pressed => Keys.Any(MInput.Keyboard.Pressed) || Buttons.Any(MInput.GamePads[Input.Gamepad].Pressed);
-
-    /// <summary>Any of its keys or buttons is held.</summary>
-    [YamlIgnore]
-    public bool Check => Keys.Any(MInput.Keyboard.Check) || Buttons.Any(MInput.GamePads[Input.Gamepad].Check);
 }
 
 public enum LogLevel

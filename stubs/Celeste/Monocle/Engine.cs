@@ -17,8 +17,6 @@ public class Engine : Game
     public static Engine Instance { get; private set; }
     public static GraphicsDeviceManager Graphics { get; private set; }
     public static Commands Commands { get; private set; }
-    public static int Width => 1920;
-    public static int Height => 1080;
     public static int ViewWidth { get; private set; } = 1920;
     public static int ViewHeight { get; private set; } = 1080;
     public static Viewport Viewport { get; private set; } = new(0, 0, 1920, 1080);

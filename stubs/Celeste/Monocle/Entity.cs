@@ -23,15 +23,6 @@ public class Entity
         Scene?.Tracker.Add(component);
     }
 
-    public void Remove(Component component)
-    {
-        if (Components.Remove(component))
-        {
-            Scene?.Tracker.Remove(component);
-            component.Removed(this);
-        }
-    }
-
     public T Get<T>() where T : Component
     {
         foreach (var component in Components)
@@ -47,7 +38,6 @@ public class Entity
     public virtual void Added(Scene scene)
     {
         Scene = scene;
-        scene.Tracker.Add(this);
         foreach (var component in Components)
             scene.Tracker.Add(component);
     }
@@ -60,7 +50,6 @@ public class Entity
     {
         foreach (var component in Components)
             scene.Tracker.Remove(component);
-        scene.Tracker.Remove(this);
         Scene = null;
     }
 
@@ -88,10 +77,8 @@ public class Component(bool active, bool visible)
     public Entity Entity { get; private set; }
     public bool Active { get; set; } = active;
     public bool Visible { get; set; } = visible;
-    public Scene Scene => Entity?.Scene;
 
     public virtual void Added(Entity entity) => Entity = entity;
-    public virtual void Removed(Entity entity) => Entity = null;
 
     public virtual void Update()
     {
@@ -100,8 +87,6 @@ public class Component(bool active, bool visible)
     public virtual void Render()
     {
     }
-
-    public void RemoveSelf() => Entity?.Remove(this);
 }
 
 /// <summary>The tag bits the mod sets on its entities.</summary>

@@ -1,5 +1,5 @@
 /*
- * Stand-in for Monocle's MInput: the keyboard, mouse and game pads, read once per update.
+ * Stand-in for Monocle's MInput: the keyboard and game pads, read once per update.
  */
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -9,7 +9,6 @@ namespace Monocle;
 public static class MInput
 {
     public static KeyboardData Keyboard { get; } = new();
-    public static MouseData Mouse { get; } = new();
     public static GamePadData[] GamePads { get; } = [new(PlayerIndex.One), new(PlayerIndex.Two), new(PlayerIndex.Three), new(PlayerIndex.Four)];
     public static bool Active { get; set; } = true;
 
@@ -17,7 +16,6 @@ public static class MInput
     {
         var active = Engine.Instance?.IsActive ?? false;
         Keyboard.Update(active);
-        Mouse.Update(active);
         foreach (var pad in GamePads)
             pad.Update(active);
     }
@@ -35,34 +33,12 @@ public static class MInput
 
         public bool Check(Keys key) => CurrentState.IsKeyDown(key);
         public bool Pressed(Keys key) => CurrentState.IsKeyDown(key) && !PreviousState.IsKeyDown(key);
-        public bool Released(Keys key) => !CurrentState.IsKeyDown(key) && PreviousState.IsKeyDown(key);
-    }
-
-    public sealed class MouseData
-    {
-        public MouseState PreviousState { get; private set; }
-        public MouseState CurrentState { get; private set; }
-
-        internal void Update(bool active)
-        {
-            PreviousState = CurrentState;
-            CurrentState = active ? Microsoft.Xna.Framework.Input.Mouse.GetState() : default;
-        }
     }
 
     public sealed class GamePadData(PlayerIndex index)
     {
-        public PlayerIndex Index { get; } = index;
-        public GamePadState PreviousState { get; private set; }
         public GamePadState CurrentState { get; private set; }
 
-        internal void Update(bool active)
-        {
-            PreviousState = CurrentState;
-            CurrentState = active ? GamePad.GetState(Index) : default;
-        }
-
-        public bool Check(Buttons button) => CurrentState.IsButtonDown(button);
-        public bool Pressed(Buttons button) => CurrentState.IsButtonDown(button) && !PreviousState.IsButtonDown(button);
+        internal void Update(bool active) => CurrentState = active ? GamePad.GetState(index) : default;
     }
 }

@@ -149,44 +149,35 @@ public sealed class EntityList : IEnumerable<Entity>
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-/// <summary>Marks a component or entity type whose instances the scene's Tracker lists.</summary>
+/// <summary>Marks a component type whose instances the scene's Tracker lists.</summary>
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class TrackedAttribute(bool inherited = false) : Attribute
 {
     public bool Inherited { get; } = inherited;
 }
 
-/// <summary>The scene's lists of entities and components of [Tracked] types, by type.</summary>
+/// <summary>The scene's lists of the components of [Tracked] types, by type.</summary>
 public sealed class Tracker
 {
-    public Dictionary<Type, List<Entity>> Entities { get; } = new();
     public Dictionary<Type, List<Component>> Components { get; } = new();
 
-    public T GetEntity<T>() where T : Entity =>
-        Entities.TryGetValue(typeof(T), out var list) && list.Count > 0 ? (T)list[0] : null;
-
-    internal void Add(Entity entity) => Track(Entities, entity);
-    internal void Remove(Entity entity) => Untrack(Entities, entity);
-    internal void Add(Component component) => Track(Components, component);
-    internal void Remove(Component component) => Untrack(Components, component);
-
-    private static void Track<T>(Dictionary<Type, List<T>> lists, T item)
+    internal void Add(Component component)
     {
-        foreach (var type in TrackedAs(item!.GetType()))
+        foreach (var type in TrackedAs(component.GetType()))
         {
-            if (!lists.TryGetValue(type, out var list))
-                lists[type] = list = new List<T>();
-            if (!list.Contains(item))
-                list.Add(item);
+            if (!Components.TryGetValue(type, out var list))
+                Components[type] = list = new List<Component>();
+            if (!list.Contains(component))
+                list.Add(component);
         }
     }
 
-    private static void Untrack<T>(Dictionary<Type, List<T>> lists, T item)
+    internal void Remove(Component component)
     {
-        foreach (var type in TrackedAs(item!.GetType()))
+        foreach (var type in TrackedAs(component.GetType()))
         {
-            if (lists.TryGetValue(type, out var list))
-                list.Remove(item);
+            if (Components.TryGetValue(type, out var list))
+                list.Remove(component);
         }
     }
 

@@ -13,16 +13,16 @@ namespace MonoMod.RuntimeDetour;
 
 public sealed class DetourConfig(string id, int? priority = null, int subPriority = 0)
 {
-    public string Id { get; } = id;
-    public int Priority { get; } = priority ?? 0;
-    public int SubPriority { get; } = subPriority;
+    internal string Id { get; } = id;
+    internal int Priority { get; } = priority ?? 0;
+    internal int SubPriority { get; } = subPriority;
 }
 
 public sealed class Hook : IDisposable
 {
-    public MethodBase Source { get; }
-    public Delegate Target { get; }
-    public DetourConfig Config { get; }
+    internal MethodBase Source { get; }
+    internal Delegate Target { get; }
+    internal DetourConfig Config { get; }
 
     public Hook(MethodBase source, Delegate target) : this(source, target, null)
     {
