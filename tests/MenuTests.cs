@@ -1,6 +1,7 @@
 using Celeste.Mod.MenuTools;
 using Celeste.Mod.SpeebrunConsistencyTracker.Enums;
 using Celeste.Mod.SpeebrunConsistencyTracker.Metrics;
+using Celeste.Mod.SpeebrunConsistencyTracker.Utility;
 using Monocle;
 using Xunit;
 
@@ -11,10 +12,9 @@ public class MenuTests
     private static void Press(TextMenu menu, string label) =>
         menu.Items.OfType<TextMenu.Button>().Single(b => b.Label == label).ConfirmPressed();
 
-    [Fact]
-    public void ExportPageBulkButtonsSwitchEveryExportRowAndSaveTheSettings()
+    /// <summary>The Export page, opened from the module's own section of a new pause menu.</summary>
+    private static TextMenuPage OpenExportPage()
     {
-        var settings = Recorder.FreshSettings();
         var module = SpeebrunConsistencyTrackerModule.Instance;
         module.Metadata.Name = "SpeebrunConsistencyTrackerMenuTest";
         var scene = new Scene();
@@ -25,7 +25,15 @@ public class MenuTests
 
         Press(menu, "Export");
         scene.Entities.UpdateLists();
-        var page = Assert.Single(scene.Entities.OfType<TextMenuPage>());
+        return Assert.Single(scene.Entities.OfType<TextMenuPage>());
+    }
+
+    [Fact]
+    public void ExportPageBulkButtonsSwitchEveryExportRowAndSaveTheSettings()
+    {
+        var settings = Recorder.FreshSettings();
+        var module = SpeebrunConsistencyTrackerModule.Instance;
+        var page = OpenExportPage();
         var rows = page.Items.OfType<TextMenu.OnOff>().Where(r => r.Label != "Export with SRT").ToList();
         Assert.Contains(rows, r => r.Index == 1);
 
@@ -41,5 +49,18 @@ public class MenuTests
         Assert.All(rows, r => Assert.Equal(1, r.Index));
         Press(page, "Defaults");
         Assert.All(MetricTable.All, m => Assert.Equal(m.Default, m.Get(settings)));
+    }
+
+    [Fact]
+    public void ExportOnlyRowSwitchedOnAfterAnExportIsInTheNextExport()
+    {
+        Recorder.FreshSettings();
+        var session = new Recorder(Guid.NewGuid().ToString()).Play([10, 15, 20], [11, 16, 19]);
+        var page = OpenExportPage();
+        Press(page, "Include none");
+        Assert.StartsWith("Metric,Segment,R1,R2,R3\n\n", DataExporter.ExportText(session, ','));
+
+        page.Items.OfType<TextMenu.OnOff>().Single(r => r.Label == "Best Split").ConfirmPressed();
+        Assert.Contains("\nBest Split,", DataExporter.ExportText(session, ','));
     }
 }

@@ -207,7 +207,7 @@ namespace Celeste.Mod.SpeedrunTool.Message
 {
     public static class PopupMessageUtils
     {
-        /// <summary>Shows the message on the HUD for two seconds, and logs it.</summary>
+        /// <summary>Shows the message on the HUD for two seconds, under any still showing, and logs it.</summary>
         public static void Show(string message, string dialogId)
         {
             Logger.Log(LogLevel.Info, "SpeedrunTool", $"Popup: {message}");
@@ -237,8 +237,10 @@ namespace Celeste.Mod.SpeedrunTool.Message
             public override void Render()
             {
                 var size = ActiveFont.Measure(_message) * 0.6f;
-                Draw.Rect(960 - size.X / 2 - 20, 20, size.X + 40, size.Y + 20, Color.Black * 0.8f);
-                ActiveFont.Draw(_message, new Vector2(960, 30), new Vector2(0.5f, 0f), Vector2.One * 0.6f, Color.White);
+                // A popup shown while others still show goes under them.
+                var top = 20 + Scene.Entities.OfType<Popup>().TakeWhile(p => p != this).Count() * (size.Y + 30);
+                Draw.Rect(960 - size.X / 2 - 20, top, size.X + 40, size.Y + 20, Color.Black * 0.8f);
+                ActiveFont.Draw(_message, new Vector2(960, top + 10), new Vector2(0.5f, 0f), Vector2.One * 0.6f, Color.White);
             }
         }
     }

@@ -13,7 +13,7 @@ public static class MetricToggles
 {
     public sealed record Group(string HeaderKey, MetricDefinition[] Metrics);
 
-    /// <summary>An export-only metric, switched on or off for the export.</summary>
+    /// <summary>An export-only metric, switched on or off for the export; Set makes the next export compute again.</summary>
     public sealed record Section(string LabelKey, Func<SpeebrunConsistencyTrackerModuleSettings, bool> Get,
         Action<SpeebrunConsistencyTrackerModuleSettings, bool> Set);
 
@@ -28,7 +28,7 @@ public static class MetricToggles
     public static readonly Section[] ExportSections =
     [
         .. InMenuOrder(MetricGroup.ExportOnly).Select(m => new Section(m.LabelKey,
-            s => Get(s, m, MetricOutput.Export), (s, on) => Set(s, m, MetricOutput.Export, on))),
+            s => Get(s, m, MetricOutput.Export), (s, on) => { Set(s, m, MetricOutput.Export, on); MetricEngine.InvalidateSettingsHash(); })),
     ];
 
     private static MetricDefinition[] InMenuOrder(MetricGroup group) =>
