@@ -65,6 +65,22 @@ public class GraphManagerTests
     }
 
     [Fact]
+    public void ShownChartIsRebuiltWithItsPinsAfterAColourChange()
+    {
+        var settings = Recorder.FreshSettings();
+        Session();
+        var chart = GraphManager.Shown;
+        chart.Pins.Toggle(new HoverInfo("", Vector2.Zero, PinKey.ForSegment(0)));
+        Assert.Same(chart, GraphManager.Shown);
+
+        settings.RoomColorHex = "FF00FF";
+        var rebuilt = GraphManager.Shown;
+        Assert.NotSame(chart, rebuilt);
+        Assert.Contains(rebuilt.Pins.Items, p => p.Key == PinKey.ForSegment(0));
+        Assert.Same(rebuilt, GraphManager.Shown);
+    }
+
+    [Fact]
     public void RoomColumnChartsHoldEveryRunOfEachRoomAndTheCompletedSegments()
     {
         Recorder.FreshSettings();

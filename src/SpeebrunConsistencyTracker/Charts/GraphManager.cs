@@ -2,8 +2,8 @@
  * The chart overlay. Its hotkey opens and closes it over the level; it shows one chart at a time,
  * from one slot per enabled chart type in GraphType order (the room histogram has one slot per
  * room). A slot's chart is built from the current session when it is first shown, and built again
- * once the session has recorded or deleted something, taking over the view (hidden columns, pins,
- * scroll) of the chart it replaces; another slot's session starts them afresh. Each frame the
+ * once the session has recorded or deleted something or the chart colours changed, taking over the
+ * view (hidden columns, pins, scroll) of the chart it replaces; another slot's session starts them afresh. Each frame the
  * shown chart's interaction either steps to the next or previous slot, unless the chart steps
  * itself, or deletes the pinned runs from the session.
  */
@@ -38,10 +38,10 @@ internal static class GraphManager
     /// <summary>The slots in navigation order; Room is -1 but for the room histograms.</summary>
     private static readonly List<(GraphType Type, int Room)> Slots = [];
     /// <summary>
-    /// Each slot's chart and the session revision it was built from; a chart of an older revision
-    /// is replaced when it is next shown.
+    /// Each slot's chart and the session revision and palette it was built from; a chart of an older
+    /// revision or palette is replaced when it is next shown.
     /// </summary>
-    private static readonly Dictionary<(GraphType, int), (BaseChartOverlay Chart, int Revision)> Charts = new();
+    private static readonly Dictionary<(GraphType, int), (BaseChartOverlay Chart, int Revision, ChartPalette Palette)> Charts = new();
     private static int _shown;
     private static PracticeSession _session;
 
@@ -98,12 +98,13 @@ internal static class GraphManager
             if (session is null || Slots.Count == 0)
                 return null;
             (GraphType, int) slot = Slots[Math.Min(_shown, Slots.Count - 1)];
-            if (Charts.TryGetValue(slot, out var built) && built.Revision == session.Revision)
+            ChartPalette palette = ChartPalette.Current;
+            if (Charts.TryGetValue(slot, out var built) && built.Revision == session.Revision && built.Palette == palette)
                 return built.Chart;
             BaseChartOverlay chart = Build(slot.Item1, slot.Item2, session);
             if (built.Chart != null)
                 chart.Replace(built.Chart, renumbered: false);
-            Charts[slot] = (chart, session.Revision);
+            Charts[slot] = (chart, session.Revision, palette);
             return chart;
         }
     }
