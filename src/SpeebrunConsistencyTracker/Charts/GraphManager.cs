@@ -3,9 +3,9 @@
  * from one slot per enabled chart type in GraphType order (the room histogram has one slot per
  * room). A slot's chart is built from the current session when it is first shown, and built again
  * once the session has recorded or deleted something or the chart colours changed, taking over the
- * view (hidden columns, pins, scroll) of the chart it replaces; another slot's session starts them afresh. Each frame the
- * shown chart's interaction either steps to the next or previous slot, unless the chart steps
- * itself, or deletes the pinned runs from the session.
+ * view (hidden columns, pins, scroll) of the chart it replaces; another slot's session starts them
+ * afresh. Each frame the shown chart's interaction either steps to the next or previous slot,
+ * unless the chart steps itself, or deletes the pinned runs from the session.
  */
 using System;
 using System.Collections.Generic;
