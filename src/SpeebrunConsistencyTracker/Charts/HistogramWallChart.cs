@@ -362,6 +362,7 @@ internal sealed class HistogramWallChart : SketchChart {
 
     // The next session starts at the wall, not inside a card it never opened.
     internal override void OnLeft() {
+        _view.JumpTo(0f);
         _focus = new();
         _stepped = -1;
         Pins.Clear();

@@ -175,21 +175,22 @@ public static class GraphInteractivity
         _hint.Update(pointer);
         // The hint stands above the plot, so a click inside it must not reach a pin or a column.
         var overHint = _hint.Contains(pointer.X, pointer.Y);
+        // While the pointer is over the hint, the bars and the overlay's own controls see _away,
+        // so the hint shields them all.
+        var shielded = overHint ? _away : pointer;
 
-        _nav.Update(pointer);
+        _nav.Update(shielded);
         if (_showDelete)
         {
-            _deleteBar.Update(pointer);
+            _deleteBar.Update(shielded);
         }
         if (_showClear)
         {
-            _clearBar.Update(pointer);
+            _clearBar.Update(shielded);
         }
 
-        // While the pointer is over the hint, the overlay's own controls see _away, so the hint
-        // shields them as well. A true result means a styled row is hovered, which counts as
-        // chrome.
-        var styledRowHover = overlay.UpdateControls(overHint ? _away : pointer);
+        // A true result means a styled row is hovered, which counts as chrome.
+        var styledRowHover = overlay.UpdateControls(shielded);
         // Pins the overlay asks to drop are cleared before the hover and pins are located, so this
         // frame's tooltips already reflect it.
         if (overlay.TakeDroppedPins())
