@@ -78,6 +78,9 @@ public class ChartsTests
         var pinned = new PinnedEndBands(new HideableBands(2, 0, 20, [], wholePixels: false), 2, 0, 100, 20, 0.7f);
         Assert.Equal((3, 2), (BandEdges.Nearest(pinned, 118), BandEdges.Nearest(pinned, 102)));
         Assert.Equal((2, -1), (pinned.IndexAt(110), pinned.IndexAt(125)));
+        // A stepped line's shared x answers with the first of the vertices there.
+        var stepped = new LinePoints([0, 10, 10, 20], [0, 0, 5, 5]);
+        Assert.Equal([1, 1, 1], new[] { 10f, 12f, 15f }.Select(stepped.NearestX));
 
         var window = new Area(0, 0, 100, 100);
         Assert.Equal([WindowZone.TopLeft, WindowZone.Left, WindowZone.BottomRight, WindowZone.Bottom, WindowZone.Body],

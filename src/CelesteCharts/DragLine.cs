@@ -116,7 +116,7 @@ internal sealed class DragLine
         // The line counts only if its rounded pixel lies inside the plot's extent, the pointer is
         // within GrabDistance of it and along its length, and nothing else holds the pointer.
         Hovered = on >= lineMin && on <= lineMax
-            && Near(pointerAxis, linePixel)
+            && Near(pointerAxis, on)
             && Across(pointer, plot)
             && pointer.FreeFor(CaptureId);
 

@@ -15,6 +15,7 @@ internal sealed class HideableBands : IBandLayout
 {
     private readonly float[] _start;
     private readonly bool[] _hidden;
+    private readonly bool _wholePixels;
 
     /// <param name="stub">How wide a hidden band is, in pixels.</param>
     public HideableBands(
@@ -37,6 +38,7 @@ internal sealed class HideableBands : IBandLayout
         Count   = count;
         Stub    = stub;
         _hidden = new bool[count];
+        _wholePixels = wholePixels;
 
         int hiddenCount = 0;
 
@@ -111,7 +113,7 @@ internal sealed class HideableBands : IBandLayout
     public float BarWidthOf(int index) => _hidden[index] ? 0f : BarWidth;
 
     /// <summary>Where a shown band's bar starts, centred in it; a hidden band's is its own start.</summary>
-    public float BarStart(int index) => _hidden[index] ? _start[index] : _start[index] + BandSnap.Offset(Width, BarWidth, true);
+    public float BarStart(int index) => _hidden[index] ? _start[index] : _start[index] + BandSnap.Offset(Width, BarWidth, _wholePixels);
 
     /// <summary>
     /// For a hidden band, this is the middle of its stub.

@@ -77,12 +77,16 @@ namespace Celeste.Mod.CelesteCharts
             int high = FirstAbove(pixel);
             if (high == 0)
                 return 0;
+            // The vertex before high may share its x with earlier ones; the first of them answers.
+            int low = high - 1;
+            while (low > 0 && X[low - 1] == X[low])
+                low--;
             if (high == Count)
-                return Count - 1;
+                return low;
 
             // The <= gives ties to the lower index: with X 0, 10, 20 and the pixel at 15, both
             // neighbours are 5 away and index 1 wins.
-            return pixel - X[high - 1] <= X[high] - pixel ? high - 1 : high;
+            return pixel - X[low] <= X[high] - pixel ? low : high;
         }
 
         /// <summary>
