@@ -18,7 +18,7 @@ internal sealed class ChartCursor : Entity
 {
     private readonly Sketch _sketch = new(new TextMetrics(_ => 0, 0f));
 
-    public ChartCursor(int depth = -1_000_000)
+    public ChartCursor(int depth = ChartDepth.Cursor)
     {
         // The pause, frozen and transition update tags keep it active while the game is paused,
         // frozen or changing screens.

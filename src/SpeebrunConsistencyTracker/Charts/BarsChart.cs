@@ -147,7 +147,7 @@ internal sealed class BarsChart : SketchChart
             _retune = retune;
             // Items are added from left to right: the label caption, a gap, the slider, another
             // gap, then the value caption that slider changes rewrite.
-            _foot = new(60);
+            _foot = new(CaptureIds.ThresholdFoot);
             _foot.Caption(Dialog.Clean("SCT_CHART_THRESHOLD"));
             _foot.Space(4);
             _threshold = _foot.Slider(MinThresholdFrames, MaxThresholdFrames, SliderWidth);

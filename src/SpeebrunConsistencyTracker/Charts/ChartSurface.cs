@@ -20,7 +20,7 @@ internal sealed class ChartSurface : Entity
         Tag = Tags.HUD | Tags.Global | Tags.PauseUpdate | Tags.FrozenUpdate;
 
         // A very low depth makes it render in front of other entities in the same layer.
-        Depth = -900_000;
+        Depth = ChartDepth.Surface;
     }
 
     public override void Update()

@@ -36,7 +36,7 @@ internal sealed class HistogramChart : SketchChart
     /// Refreshed only in the LiveKey getter, so DrawLines sees the value from the latest poll.
     /// </summary>
     private TimeTicks? _target;
-    private readonly ButtonBar _foot = new(54);
+    private readonly ButtonBar _foot = new(CaptureIds.HistogramFoot);
     private readonly BarSwitch _medianSwitch;
     /// <summary>
     /// Choice 0 is the first caption given at construction, the "on" label.

@@ -45,12 +45,12 @@ internal sealed class HistogramWallChart : SketchChart {
     /// _focus.Item stays 3.
     /// </summary>
     int OpenItem => _stepped >= 0 ? _stepped : _focus.Item;
-    ScrollView _view = new(49);
+    ScrollView _view = new(CaptureIds.WallScroll);
     FocusTransition _focus = new();
     int _stepped = -1;
 
-    readonly ButtonBar _backBar = new(50);
-    readonly ButtonBar _foot = new(61);
+    readonly ButtonBar _backBar = new(CaptureIds.WallBack);
+    readonly ButtonBar _foot = new(CaptureIds.WallFoot);
     readonly BarButton _back;
     readonly BarSwitch _scale;
     WallAxis _axis;

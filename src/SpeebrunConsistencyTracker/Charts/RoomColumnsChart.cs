@@ -35,7 +35,7 @@ internal abstract class RoomColumnsChart : SketchChart {
     /// </summary>
     private Scale<long> _roomTimes;
     private Scale<double> _roomPercents;
-    private readonly ButtonBar _bar = new ButtonBar(41);
+    private readonly ButtonBar _bar = new ButtonBar(CaptureIds.ModeBar);
     /// <summary>
     /// One median per room, zero when the room has no times.
     /// </summary>
@@ -47,8 +47,8 @@ internal abstract class RoomColumnsChart : SketchChart {
     /// <summary>
     /// The room and segment axes keep separate zoom state, so each zooms and pans on its own.
     /// </summary>
-    private AxisZoom _roomZoom = new AxisZoom(44, true);
-    private AxisZoom _segmentZoom = new AxisZoom(45, true);
+    private AxisZoom _roomZoom = new AxisZoom(CaptureIds.RoomZoom, true);
+    private AxisZoom _segmentZoom = new AxisZoom(CaptureIds.SegmentZoom, true);
 
     protected RoomColumnsChart(string title, bool relative) : base(title) {
         _bar.Caption(Dialog.Clean("SCT_CHART_SCALE"));

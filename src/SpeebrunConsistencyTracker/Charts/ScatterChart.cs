@@ -52,7 +52,7 @@ internal sealed class ScatterChart : RoomColumnsChart {
 	/// line.
 	/// </summary>
 	private TimeTicks? _target;
-	private DragLine _targetDrag = new(47, false);
+	private DragLine _targetDrag = new(CaptureIds.TargetDrag, false);
 	private long _targetShown;
 	private bool _targetHot;
 	private readonly BarSwitch _spread;

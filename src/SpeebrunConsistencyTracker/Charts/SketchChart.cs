@@ -32,13 +32,13 @@ internal abstract class SketchChart : BaseChartOverlay
   internal override int Revision => HashCode.Combine(_builds, Shift);
 
   protected bool ForImage { get; private set; }
-  protected ButtonBar Tools { get; } = new(46);
-  private readonly ButtonBar _zoomBar = new(53);
+  protected ButtonBar Tools { get; } = new(CaptureIds.Tools);
+  private readonly ButtonBar _zoomBar = new(CaptureIds.ResetZoom);
   /// <summary>
   /// Settable so TakeViewFrom can hand the same scroll view, and with it the scroll position, to
   /// the next chart.
   /// </summary>
-  protected ScrollView Columns { get; private set; } = new(55, horizontal: true);
+  protected ScrollView Columns { get; private set; } = new(CaptureIds.ColumnScroll, horizontal: true);
   private float _footX;
 
   private HoverInfo _lastHover;

@@ -180,9 +180,9 @@ internal sealed partial class TrajectoryChart : SketchChart {
     private bool Empty => _rooms == 0 || _model.Attempts.Count == 0;
 
     /// <summary>The bar the user reads first: what every number on the chart is measured from.</summary>
-    private readonly ButtonBar _foot = new(56);
-    private readonly ButtonBar _widgetBar = new(58);
-    private readonly ButtonBar _editBar = new(59);
+    private readonly ButtonBar _foot = new(CaptureIds.TrajectoryFoot);
+    private readonly ButtonBar _widgetBar = new(CaptureIds.WidgetButton);
+    private readonly ButtonBar _editBar = new(CaptureIds.WidgetEdit);
 
     /// <summary>
     /// Starts stale so the first Build lays out.
@@ -198,8 +198,8 @@ internal sealed partial class TrajectoryChart : SketchChart {
     /// _zoom sets the vertical deviation range and _zoomX the horizontal window onto the run; both
     /// update from the pointer over _linesArea.
     /// </summary>
-    private AxisZoom _zoom = new(51, true);
-    private AxisZoom _zoomX = new(51, false);
+    private AxisZoom _zoom = new(CaptureIds.TrajectoryZoom, true);
+    private AxisZoom _zoomX = new(CaptureIds.TrajectoryZoom, false);
 
     private int _brightFor = -1;
     private int _dimmedFor = -1;

@@ -20,7 +20,7 @@ namespace Celeste.Mod.SpeebrunConsistencyTracker.Charts;
 internal static class TrajectoryWidget
 {
     /// <summary>Where a widget never placed rests: the bottom-right corner, 400 by 225.</summary>
-    private static readonly LiveWidget _widget = new(57, new WidgetPlacement(WidgetAnchor.BottomRight, 20f, 20f, 400f, 225f))
+    private static readonly LiveWidget _widget = new(CaptureIds.TrajectoryWidget, new WidgetPlacement(WidgetAnchor.BottomRight, 20f, 20f, 400f, 225f))
     {
         Resizable = true,
     };

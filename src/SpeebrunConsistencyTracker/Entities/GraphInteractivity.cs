@@ -28,9 +28,9 @@ public static class GraphInteractivity
     /// chrome keeps the plot from hovering underneath.
     /// </summary>
     private static readonly Vector2 Nowhere = new(-9999f, -9999f);
-    private static readonly ButtonBar _nav = new(42);
-    private static readonly ButtonBar _deleteBar = new(43);
-    private static readonly ButtonBar _clearBar = new(52);
+    private static readonly ButtonBar _nav = new(CaptureIds.Nav);
+    private static readonly ButtonBar _deleteBar = new(CaptureIds.Delete);
+    private static readonly ButtonBar _clearBar = new(CaptureIds.ClearPins);
     /// <summary>
     /// Each button is created once on its bar. The clear and delete labels start blank and are set
     /// in Place, which runs before any bar is drawn.
@@ -124,7 +124,7 @@ public static class GraphInteractivity
                 Dialog.Clean("SCT_CHART_HINT_TITLE"),
                 [..Lines(help.About), "", ..Lines(help.Mouse)],
                 Dialog.Clean("SCT_CHART_HINT_CLOSE"),
-                48)
+                CaptureIds.Hint)
             {
                 OpensOnHover = true,
                 StartsOpen = ChartOptions.HelpOpen,
