@@ -565,7 +565,7 @@ internal static class Paint
     /// </summary>
     public static Area Tooltip(Sketch sketch, string text, float x, float y, Area within, ChartStyle style, float alignX = 0f, float alignY = 0f)
     {
-        if (text.Contains('\n') || text.Contains('\t'))
+        if (text.IndexOfAny(TooltipBreaks) >= 0)
         {
             (float boxWidth, float boxHeight) = TooltipSize(sketch, text, style);
             // With within spanning 0..300, width 100 and x 250 at alignX 0, the left edge clamps

@@ -117,7 +117,7 @@ internal sealed class HistogramWallChart : SketchChart {
         _backBar.PlaceIn(Sketch.Metrics, style, Panel, WidgetAnchor.BottomLeft, 6f, 6f);
         _foot.Place(Sketch.Metrics, style, Panel.X + Panel.Width / 2f, Panel.Bottom - 6f, 0.5f, 1f, Panel);
         // The rooms' scale; the segment tile keeps its own.
-        _axis = WallAxis.Of(ChartOptions.WallScale, _sorted[1..], 170000L);
+        _axis = WallAxis.Of(ChartOptions.WallScale, _sorted[1..], Durations.CelesteFrameTicks);
         float footTop = Panel.Bottom - _foot.Bounds.Y + 6f;
         float bottom = Math.Max(20f, footTop);
         // The window starts 68 below the panel top and ends above the foot bar, keeping at least

@@ -119,7 +119,7 @@ internal abstract class RoomColumnsChart : SketchChart {
     /// </summary>
     private static (long Low, long High) Widened(long min, long max) {
         // Margins are always whole multiples of this step.
-        const long step = 170000L;
+        const long step = Durations.CelesteFrameTicks;
         if (min > max) {
             max = step;
             min = 0;

@@ -332,7 +332,7 @@ internal sealed class ScatterChart : RoomColumnsChart {
 		_targetDrag.Update(pointer, SegmentArea, MathF.Round(SegmentY.At(_targetShown)));
 		if (_targetDrag.Dragging || _targetDrag.Released) {
 			// The dragged value snaps to the nearest frame, no lower than 170000 ticks.
-			_targetShown = Math.Max(170000, CelesteCharts.Durations.Times.NearestFrame(SegmentY.ValueAt(_targetDrag.DragPixel)));
+			_targetShown = Math.Max(Durations.CelesteFrameTicks, Durations.Times.NearestFrame(SegmentY.ValueAt(_targetDrag.DragPixel)));
 		}
 		// A cancelled drag puts the marker back on the stored target.
 		if (_targetDrag.Cancelled) {

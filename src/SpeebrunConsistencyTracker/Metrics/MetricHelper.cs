@@ -626,7 +626,7 @@ public static class MetricHelper
         MetricContext context,
         Func<int, List<TimeTicks>, string> computeValue,
         int minCount = 1,
-        string defaultValue = "-")
+        string defaultValue = NoData)
     {
         int numRooms = session.RoomCount;
         var values = new List<string>(numRooms);

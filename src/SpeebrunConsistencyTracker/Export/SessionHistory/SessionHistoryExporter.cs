@@ -11,7 +11,7 @@ namespace Celeste.Mod.SpeebrunConsistencyTracker.Export.SessionHistory;
 
 public static class SessionHistoryExporter
 {
-    public static string ExportSessionToCsv(PracticeSession session, char separator = ',')
+    public static string ExportSessionToCsv(PracticeSession session, char separator = Csv.FileSeparator)
     {
         if (session.TotalAttempts == 0)
             return "";
