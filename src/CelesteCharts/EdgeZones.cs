@@ -20,12 +20,12 @@ internal static partial class BandEdges
         // Boundaries run from 0 to bands.Count inclusive; with no bands only index 0 is tried, and
         // if every distance is NaN the answer stays 0.
         int nearest = 0;
-        float worst = float.PositiveInfinity;
+        float nearestDistance = float.PositiveInfinity;
         for (int i = 0; i <= bands.Count; i++)
         {
-            float at = MathF.Abs(At(bands, i) - pixel);
+            float distance = MathF.Abs(At(bands, i) - pixel);
             // The strict comparison keeps the earlier index on a tie.
-            if (at < worst) { worst = at; nearest = i; }
+            if (distance < nearestDistance) { nearestDistance = distance; nearest = i; }
         }
         return nearest;
     }

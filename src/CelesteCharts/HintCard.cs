@@ -249,11 +249,11 @@ internal sealed class HintCard
         // Placed once to measure the controls, then again in the card's corner.
         _controls.Place(metrics, style, 0f, 0f, 0f, 0f, within);
 
-        // title is the title's width at its scale; lines holds the controls' measured bounds from
+        // title is the title's width at its scale; controls holds the controls' measured bounds from
         // the first Place.
         var title = metrics.WidthAt(_title, _titleStyle.Scale);
-        var lines = _controls.Bounds;
-        var innerWidth = MathF.Max(title, lines.Width);
+        var controls = _controls.Bounds;
+        var innerWidth = MathF.Max(title, controls.Width);
         for (var i = 0; i < _lines.Count; i++)
             innerWidth = MathF.Max(innerWidth, metrics.WidthAt(_lines[i], _bodyStyle.Scale));
         // the card grows to the controls when their frames are the longer of the two
@@ -264,7 +264,7 @@ internal sealed class HintCard
         var innerHeight = Pad + metrics.HeightAt(_titleStyle.Scale) + Between + textHeight;
         // Padding, title, gap, lines block, controls and bottom padding, rounded up: with title
         // 14, the 38 above and controls 20 that is 12+14+8+38+20+12 = 104.
-        var height = MathF.Ceiling(innerHeight + lines.Height + Pad);
+        var height = MathF.Ceiling(innerHeight + controls.Height + Pad);
 
         // Right anchors put the card's right edge the inset inside within.Right, left anchors
         // start it the inset after within.X; bottom and top work the same way.
@@ -404,19 +404,19 @@ internal sealed class HintCard
         {
             // Openness and peeking are sampled once so the cache check and the painting agree.
             var open = Open;
-            var speaking = _peeking;
+            var peeking = _peeking;
             var surface = open ? _controls : _help;
             // Reused when nothing was placed since, the shown bar has no changes, and openness and
             // peeking match the last paint.
-            if (!_stale && !surface.Stale && open == _drawnOpen && speaking == _drawnPeek)
+            if (!_stale && !surface.Stale && open == _drawnOpen && peeking == _drawnPeek)
                 return _sketch;
             _stale = false;
             _drawnOpen = open;
-            _drawnPeek = speaking;
+            _drawnPeek = peeking;
             _sketch.Clear();
 
             // the card is drawn when open or peeking; the bar is added after, so it lies on top
-            if (open || speaking)
+            if (open || peeking)
             {
                 Paint.HintCard(
                     _sketch,

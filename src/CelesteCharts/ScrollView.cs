@@ -160,7 +160,7 @@ internal sealed class ScrollView
         var inWindow = window.Contains(pointer.X, pointer.Y);
         // Taken once before the offset moves, so this update's hit tests and thumb mapping use the
         // same thumb.
-        var bar = Thumb;
+        var thumb = Thumb;
         var point = Horizontal ? pointer.X : pointer.Y;
 
         // New input is taken only while the view scrolls and pointer.FreeFor(Id) allows it; drags
@@ -174,23 +174,22 @@ internal sealed class ScrollView
             }
 
             // The thumb is tested before the track because it lies on the track.
-            if (pointer.PressedIn(bar, PointerButton.Left) && pointer.Capture(Id))
+            if (pointer.PressedIn(thumb, PointerButton.Left) && pointer.Capture(Id))
             {
                 _draggingThumb = true;
-                _grabAt = point - (Horizontal ? bar.X : bar.Y);
+                _grabAt = point - (Horizontal ? thumb.X : thumb.Y);
             }
             else if (pointer.PressedIn(Track, PointerButton.Left) && pointer.Capture(Id))
             {
                 // Pages rather than jumps to the cursor.
                 _target = Math.Clamp(
-                    _target + (point < (Horizontal ? bar.X : bar.Y) ? -1 : 1) * WindowLength * 0.9f,
+                    _target + (point < (Horizontal ? thumb.X : thumb.Y) ? -1 : 1) * WindowLength * 0.9f,
                     0f, MaxOffset);
             }
             else if (!_draggingContent && pointer.DraggingFrom(Window, PointerButton.Left))
             {
                 // A drag that started on the track never moves the content.
-                var track = Track;
-                if (!track.Contains(pointer.PressedAt(PointerButton.Left).X, pointer.PressedAt(PointerButton.Left).Y)
+                if (!Track.Contains(pointer.PressedAt(PointerButton.Left).X, pointer.PressedAt(PointerButton.Left).Y)
                     && pointer.Capture(Id))
                 {
                     _draggingContent = true;
@@ -210,7 +209,7 @@ internal sealed class ScrollView
                 // Example: a window at y 100, 400 long, with a 160 thumb gives travel 240; with
                 // MaxOffset 600, _grabAt 20 and the pointer at 240, the offset is (240 - 20 - 100)
                 // / 240 * 600 = 300.
-                var travel = WindowLength - (Horizontal ? bar.Width : bar.Height);
+                var travel = WindowLength - (Horizontal ? thumb.Width : thumb.Height);
                 var start = Horizontal ? window.X : window.Y;
 
                 // A content that fits (`travel` 0) divides by zero, so pin the offset instead of mapping.
@@ -248,7 +247,7 @@ internal sealed class ScrollView
         }
 
         // Uses the thumb from before this update's movement.
-        ThumbHot = Scrolls && (_draggingThumb || bar.Contains(pointer.X, pointer.Y));
+        ThumbHot = Scrolls && (_draggingThumb || thumb.Contains(pointer.X, pointer.Y));
     }
 
     /// <summary>The thumb is held or hovered right now.</summary>

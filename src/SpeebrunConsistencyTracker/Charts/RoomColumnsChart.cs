@@ -150,12 +150,12 @@ internal abstract class RoomColumnsChart : SketchChart {
         // Otherwise the segment keeps a fixed 200-pixel column at the right and the rooms share
         // the rest, each at least 96 pixels wide, so their content can outgrow the space and
         // scroll.
-        float height = Plot.Width - segment;
+        float roomsWidth = Plot.Width - segment;
         // Only the room flags are passed, since the segment is placed separately.
         bool[] hidden = _hidden[..Rooms];
-        HideableBands scene = new HideableBands(Rooms, Plot.X, height, hidden, 6f, ColumnFill, false, min);
-        PlaceColumns(Plot.X, height, scene.ContentLength, !Zoomable);
-        return new PinnedEndBands(scene, Rooms, Plot.X, Plot.Right - segment, segment, ColumnFill);
+        HideableBands roomBands = new HideableBands(Rooms, Plot.X, roomsWidth, hidden, 6f, ColumnFill, false, min);
+        PlaceColumns(Plot.X, roomsWidth, roomBands.ContentLength, !Zoomable);
+        return new PinnedEndBands(roomBands, Rooms, Plot.X, Plot.Right - segment, segment, ColumnFill);
     }
 
     /// <summary>

@@ -83,8 +83,8 @@ internal sealed class ScatterChart : RoomColumnsChart {
 	/// </summary>
 	private readonly Func<int, bool> _shows;
 
-	public ScatterChart(List<List<TimeTicks>> rooms, List<List<int>> roomIndices, List<TimeTicks> segment,
-		List<int> segmentIndices, Func<TimeTicks?> target, Action<TimeTicks> setTarget)
+	public ScatterChart(List<List<TimeTicks>> rooms, List<List<int>> roomAttempts, List<TimeTicks> segment,
+		List<int> segmentAttempts, Func<TimeTicks?> target, Action<TimeTicks> setTarget)
 		: base(Dialog.Clean("SCT_CHART_SCATTER_TITLE"), ChartOptions.ScatterRelative) {
 		// Only rooms with times get a column. For example, if rooms 0 and 2 have times, _roomIndex
 		// is [0, 2] and column 1 shows room 2.
@@ -93,10 +93,10 @@ internal sealed class ScatterChart : RoomColumnsChart {
 		// The unsorted lists keep run order, which fixes each dot's left-to-right place; the
 		// sorted copies serve the percentile boxes.
 		_sorted = [.. _times.Select(t => new List<TimeTicks>([.. t.OrderBy(v => v)]))];
-		_attempts = [.. _roomIndex.Select(i => roomIndices[i])];
+		_attempts = [.. _roomIndex.Select(i => roomAttempts[i])];
 		_segment = segment;
 		_segmentSorted = [.. segment.OrderBy(v => v)];
-		_segmentAttempts = segmentIndices;
+		_segmentAttempts = segmentAttempts;
 		_targetSetting = target;
 		_setTarget = setTarget;
 		Foot.Space(16f);
@@ -266,11 +266,11 @@ internal sealed class ScatterChart : RoomColumnsChart {
 			}
 			// Maps a percentile of the column's sorted times to a rounded pixel row on that
 			// column's own axis.
-			float ShiftUp(int percentile) {
+			float PercentileRow(int percentile) {
 				long value = MetricHelper.ComputePercentile(sorted, percentile).Ticks;
 				return MathF.Round(isSegment ? SegmentY.At(value) : RoomAt(c, value));
 			}
-			float p25 = ShiftUp(25), p50 = ShiftUp(50), p75 = ShiftUp(75);
+			float p25 = PercentileRow(25), p50 = PercentileRow(50), p75 = PercentileRow(75);
 			// The box is inset from each band edge by 7.5% of the band's width.
 			float inset = Bands.WidthOf(c) * 0.3f / 4f;
 			float x = MathF.Round(Bands.BandStart(c) + inset), width = MathF.Round(Bands.WidthOf(c) - 2f * inset);

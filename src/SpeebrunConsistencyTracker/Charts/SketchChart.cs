@@ -257,13 +257,13 @@ internal abstract class SketchChart : BaseChartOverlay
     Scrolled.Clear();
 
     Panel = new Area(position.X, position.Y, width, height);
-    (float top, float right) = SideMargins(Style);
+    (float leftMargin, float rightMargin) = SideMargins(Style);
     // The first margin offsets the plot's left edge and the second its right, rounded to whole
     // pixels. Example: position.X 100, width 600, margins 50 and 30 give Plot.X 150 and width 670
     // - 150 = 520.
-    float left = MathF.Round(position.X + top);
+    float left = MathF.Round(position.X + leftMargin);
     float y = MathF.Round(position.Y + margin);
-    Plot = new Area(left, y, MathF.Round(position.X + width - right) - left, MathF.Round(position.Y + height - margin) - y);
+    Plot = new Area(left, y, MathF.Round(position.X + width - rightMargin) - left, MathF.Round(position.Y + height - margin) - y);
     // Reset each build; PlaceColumns narrows it only when the columns scroll.
     ColumnsClip = Panel;
     Sketch.Fill(Panel, Style.Panel);

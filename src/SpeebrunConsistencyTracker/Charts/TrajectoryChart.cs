@@ -362,9 +362,8 @@ internal sealed partial class TrajectoryChart : SketchChart {
         if (previous is not TrajectoryChart old || old._rooms != _rooms) return;
 
         // A view range is in room coordinates, so the user's view carries over untouched.
-        var (zoom, zoomX) = (old._zoom, old._zoomX);
-        _zoom = zoom;
-        _zoomX = zoomX;
+        _zoom = old._zoom;
+        _zoomX = old._zoomX;
 
         // Pins are remapped, since the sum-of-best and baseline ids depend on the new attempt
         // count.
@@ -526,26 +525,26 @@ internal sealed partial class TrajectoryChart : SketchChart {
         _top!.Clear();
         if (Empty) return;
 
-        ChartStyle bars = Style;
-        TextStyle small = SctChartStyle.Small(bars);
+        ChartStyle style = Style;
+        TextStyle small = SctChartStyle.Small(style);
 
         // The background lines are prepared for the current dim state before the lit lines go over
         // them.
         LinesBehind(AnyDimmed);
         DrawLitLines();
 
-        DrawEndLabels(bars, bars.Label);
+        DrawEndLabels(style, style.Label);
 
         // The main pin always shows its tooltips, whatever is hovered.
-        if (!_mainPin.IsNone) DrawLineTooltips(_mainPin, bars, small);
+        if (!_mainPin.IsNone) DrawLineTooltips(_mainPin, style, small);
 
         // The card and the table are alternatives: a crowded chart cannot show one cell per room.
-        if (_crowded) DrawRoomCard(bars);
-        else DrawComparisonTable(bars);
+        if (_crowded) DrawRoomCard(style);
+        else DrawComparisonTable(style);
 
         // The hovered line rides on top of the pins, so the one being pointed at is never covered.
         if (!_hovered.IsNone && _hovered != _mainPin)
-            DrawLineTooltips(_hovered, bars, small);
+            DrawLineTooltips(_hovered, style, small);
     }
 
     /// <summary>
@@ -581,7 +580,7 @@ internal sealed partial class TrajectoryChart : SketchChart {
     private Rgba LineColor(LineId id) {
         var palette = ChartPalette.Current;
         // The reference line is always gray.
-        if (id.IsBaseline) return GameCanvas.ToRgba(MG.Color.Gray);
+        if (id.IsBaseline) return Gray;
 
         // When all three highlighted lines coincide the sum of best takes the latest attempt's
         // colour; when it equals the best run it takes the best colour.
@@ -672,33 +671,33 @@ internal sealed partial class TrajectoryChart : SketchChart {
 
         var labels = new List<SideLabel>();
         var ends = new HashSet<long>();
-        // A label is emphasised for the hovered line and the main pin.
-        bool Told(LineId id) => _hovered == id || _mainPin == id;
-        void End(long deviation, LineId id, bool told) {
+        // The hovered line and the main pin show their times in tooltips, so their labels are hidden.
+        bool TooltipShows(LineId id) => _hovered == id || _mainPin == id;
+        void End(long deviation, LineId id, bool hidden) {
             // The deviation is recorded before the view check, so a line ending on zero suppresses
             // the reference label even when off screen.
             ends.Add(deviation);
             float y = _y.At(deviation);
             if (y < _linesArea.Y || y > _linesArea.Bottom) return; // zoomed out of view
             labels.Add(new SideLabel(y, new TimeTicks(_scope.RoomReferenceSum + deviation).ToString(),
-                LineColor(id), told));
+                LineColor(id), hidden));
         }
 
         LineCoincidence coincide = _scope.Coincidence;
         // The best run gets its own label only when it coincides with nothing; otherwise another
         // label already stands for it.
         if (coincide == LineCoincidence.Neither && _scope.AnyCompleted)
-            End(TrajectoryModel.DevAtRoom(_model.Attempts[_scope.BestIdx], visible), best, Told(best));
+            End(TrajectoryModel.DevAtRoom(_model.Attempts[_scope.BestIdx], visible), best, TooltipShows(best));
 
         if (_scope.SobReachesEnd)
             End(TrajectoryModel.DevAtRoom(_model.SobLine, visible), sob,
-                Told(sob) || (coincide == LineCoincidence.AllThree && Told(last)));
+                TooltipShows(sob) || (coincide == LineCoincidence.AllThree && TooltipShows(last)));
         // Under full coincidence the sum-of-best label already covers the latest attempt.
         if (_scope.LastReachesEnd && coincide != LineCoincidence.AllThree)
-            End(TrajectoryModel.DevAtRoom(_model.Attempts[^1], visible), last, Told(last));
+            End(TrajectoryModel.DevAtRoom(_model.Attempts[^1], visible), last, TooltipShows(last));
         // The baseline's own finish, unless another line already ends on it.
         if (_scope.AnyCompleted && !ends.Contains(0))
-            End(0, BaselineId, Told(BaselineId));
+            End(0, BaselineId, TooltipShows(BaselineId));
 
         // Keeps the labels off each other where several lines finish at nearly the same number.
         float height = _ends!.LineHeight(small);
@@ -754,7 +753,7 @@ internal sealed partial class TrajectoryChart : SketchChart {
 
         Rgba c = LineColor(id);
         // The box text takes the line's own colour.
-        ChartStyle tv = style with { Tooltip = small with { Colour = c }, TooltipAlign = 0f };
+        ChartStyle tipStyle = style with { Tooltip = small with { Colour = c }, TooltipAlign = 0f };
 
         // Elapsed keeps adding hidden rooms, since the update comes before the skip, so shown
         // totals stay whole-run times.
@@ -775,7 +774,7 @@ internal sealed partial class TrajectoryChart : SketchChart {
             string text = (r == focus ? name + "\n" : "")
                         + new TimeTicks(elapsed) + "\n"
                         + new TimeTicks(room);
-            (float w, float h) = Paint.TooltipSize(_tips!, text, tv);
+            (float w, float h) = Paint.TooltipSize(_tips!, text, tipStyle);
 
             float x = RightEdge(r);
             float y = line == null ? _baselineY : PointY(line, r);
@@ -805,7 +804,7 @@ internal sealed partial class TrajectoryChart : SketchChart {
             float bx = side > 0 ? x + 2 : side < 0 ? x - w - 2 : x - w / 2;
 
             var tip = new Area(bx, above ? y - h - 4 - 6 : y + 4 + 6, w, h);
-            Paint.TooltipBox(_tips!, text, tip, tv, false);
+            Paint.TooltipBox(_tips!, text, tip, tipStyle, false);
             // A short stem from the box to the point, and the point itself.
             float from = above ? tip.Bottom : y + 3, to = above ? y - 3 : tip.Y;
             // A 2-pixel stem on a whole pixel column joins the box to the point.
@@ -896,7 +895,7 @@ internal sealed partial class TrajectoryChart : SketchChart {
         var pin2 = pair.Comp;
         bool pin2IsAvg = pair.CompIsAvg;
         bool pin2IsSob = pair.CompIsSob;
-        bool compPin = pair.ShowComp;
+        bool showComp = pair.ShowComp;
 
         // The reference main pin covers every room.
         int upTo = pinned?.RoomsCompleted ?? _rooms;
@@ -915,7 +914,7 @@ internal sealed partial class TrajectoryChart : SketchChart {
             (Dialog.Clean("SCT_CHART_VS_BEST_SPLIT"), Rgba.LightGray),
             (cumul, Gray),
         ];
-        if (compPin)
+        if (showComp)
             texts.AddRange([
                 (head, Rgba.LightGray),
                 (cumul, Gray),
@@ -940,7 +939,7 @@ internal sealed partial class TrajectoryChart : SketchChart {
                 ? (FormatDev(v.VsBest), v.VsBest <= 0 ? Ahead : Behind)
                 : ("n/a", Gray) };
 
-            if (compPin)
+            if (showComp)
             {
                 // A blank cell beside the comparison's name.
                 row.Add(("", Gray));
@@ -1047,13 +1046,13 @@ internal sealed partial class TrajectoryChart : SketchChart {
                 Gray, FormatDev(v.VsBest), v.VsBest <= 0 ? Ahead : Behind
             ));
 
-        TextStyle rel0 = style.Label;
+        TextStyle label = style.Label;
         // Each column is as wide as its widest entry.
-        float line = _top!.LineHeight(rel0), kW = 0, relW = 0, endW = 0;
+        float line = _top!.LineHeight(label), kW = 0, relW = 0, endW = 0;
         foreach ((var lk, _, var lr, _, var le, _) in rows) {
-            kW   = Math.Max(kW,   _top.Width(lk, rel0));
-            relW = Math.Max(relW, _top.Width(lr, rel0));
-            endW = Math.Max(endW, _top.Width(le, rel0));
+            kW   = Math.Max(kW,   _top.Width(lk, label));
+            relW = Math.Max(relW, _top.Width(lr, label));
+            endW = Math.Max(endW, _top.Width(le, label));
         }
 
         const float gap = 18;
@@ -1081,9 +1080,9 @@ internal sealed partial class TrajectoryChart : SketchChart {
         for (int i = 0; i < rows.Count; i++) {
             float cy = box.Y + 6 + i * line;
             var (lk, lkc, lr, lrc, le, lec) = rows[i];
-            _top.Text(lk, box.X + padding, cy, rel0 with { Colour = lkc, }, 0f, 0f);
-            _top.Text(lr, deltaX, cy, rel0 with { Colour = lrc, }, 1f, 0f);
-            _top.Text(le, elapsedX, cy, rel0 with { Colour = lec, }, 1f, 0f);
+            _top.Text(lk, box.X + padding, cy, label with { Colour = lkc, }, 0f, 0f);
+            _top.Text(lr, deltaX, cy, label with { Colour = lrc, }, 1f, 0f);
+            _top.Text(le, elapsedX, cy, label with { Colour = lec, }, 1f, 0f);
         }
     }
 
@@ -1168,13 +1167,13 @@ internal sealed partial class TrajectoryChart : SketchChart {
 
     protected override void DrawOwnControls() {
         // The corner controls are drawn unfaded, with their backing faded by the widget.
-        float gone = GameCanvas.Fade;
+        float fade = GameCanvas.Fade;
         GameCanvas.Fade = 1f;
         // The backing fades out as the widget fades in, while the bars stay visible.
         if (_cornerBack != null) GameCanvas.Draw(_cornerBack, 0, 0, _cornerArea, 1f - TrajectoryWidget.ChartFade);
         GameCanvas.Draw(_widgetBar.Sketch);
         GameCanvas.Draw(_editBar.Sketch);
-        GameCanvas.Fade = gone;
+        GameCanvas.Fade = fade;
         // The reference bar appears only with data, drawn under the restored fade.
         if (!Empty) GameCanvas.Draw(_foot.Sketch);
     }

@@ -88,7 +88,7 @@ public abstract class BaseChartOverlay
 
     /// <summary>Feed the chart's own controls one pointer sample. The base handles nothing
     /// and returns false.</summary>
-    internal virtual bool UpdateControls(global::Celeste.Mod.CelesteCharts.Pointer pointer) => false;
+    internal virtual bool UpdateControls(Pointer pointer) => false;
 
     /// <summary>Draw the chart's own controls; the base draws nothing.</summary>
     internal virtual void DrawControls() { }

@@ -189,15 +189,15 @@ public static class GraphInteractivity
             _clearBar.Update(shielded);
         }
 
-        // A true result means a styled row is hovered, which counts as chrome.
-        var styledRowHover = overlay.UpdateControls(shielded);
+        // True when the pointer is over one of the overlay's own controls, which counts as chrome.
+        var overControls = overlay.UpdateControls(shielded);
         // Pins the overlay asks to drop are cleared before the hover and pins are located, so this
         // frame's tooltips already reflect it.
         if (overlay.TakeDroppedPins())
         {
             ClearPins(overlay);
         }
-        var chrome = styledRowHover || overHint || _nav.Contains(pointer.X, pointer.Y) ||
+        var chrome = overControls || overHint || _nav.Contains(pointer.X, pointer.Y) ||
                      (_showDelete && _deleteBar.Contains(pointer.X, pointer.Y)) ||
                      (_showClear && _clearBar.Contains(pointer.X, pointer.Y));
 
