@@ -66,5 +66,5 @@ public static class MenuInputBlock {
         return (menu.Current as IInputHoldingItem)?.InputHolder;
     }
 
-    public static bool IsBlocked(TextMenu? menu) => menu is not null && blocks.TryGetValue(menu, out var holder) && holder.Value > 0;
+    public static bool IsBlocked(TextMenu? menu) => menu is not null && blocks.TryGetValue(menu, out var count) && count.Value > 0;
 }

@@ -59,7 +59,7 @@ public sealed class ChartPins
         if (_locatedAt == revision) return false;
         // The first Locate after construction or TakeFrom drops pins that cannot be found. Later
         // Locates keep them and only clear their marker.
-        bool repaired = _locatedAt != null;
+        bool locatedBefore = _locatedAt != null;
         _locatedAt = revision;
 
         if (_items.Count == 0) return false;
@@ -70,7 +70,7 @@ public sealed class ChartPins
             var fresh = locate(_items[i].Key!);
             if (fresh != null)
                 _items[i] = fresh;
-            else if (repaired)
+            else if (locatedBefore)
                 _items[i] = _items[i] with { Mark = -1 };
             else
                 _items.RemoveAt(i);

@@ -63,8 +63,8 @@ internal sealed class DeltaColourPreview : TextMenu.Item
 
         ActiveFont.DrawOutline(_label!, position, new Vector2(0f, 0.5f), Vector2.One, Color.Gray * alpha, 2f, shadow);
 
-        ChartPalette chart = ChartPalette.Current;
-        Color[] colors = [chart.Ahead, chart.AheadPale, chart.BehindPale, chart.Behind];
+        ChartPalette palette = ChartPalette.Current;
+        Color[] colors = [palette.Ahead, palette.AheadPale, palette.BehindPale, palette.Behind];
 
         // Starts where the samples just fit, ending RightPadding short of the container's right
         // edge.

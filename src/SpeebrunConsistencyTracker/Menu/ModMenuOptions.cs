@@ -54,18 +54,18 @@ public static class ModMenuOptions
         // This array fixes the order of the slider's positions: slider index i shows and saves
         // enumExportChoices[i].
         ExportChoice[] enumExportChoices = new[] { ExportChoice.Clipboard, ExportChoice.File };
-        TextMenu.Slider slider1 = new(Dialog.Clean("SCT_EXPORT_MOD"),
+        TextMenu.Slider exportMode = new(Dialog.Clean("SCT_EXPORT_MOD"),
             i => EnumLabels.For(enumExportChoices[i]), 0, enumExportChoices.Length - 1, Array.IndexOf(enumExportChoices, _settings.ExportMode));
-        slider1.Change(value => _settings.ExportMode = enumExportChoices[value]);
+        exportMode.Change(value => _settings.ExportMode = enumExportChoices[value]);
 
-        TextMenu.OnOff toggle2 = new(Dialog.Clean("SCT_EXPORT_WITH_SRT"), _settings.ExportWithSRT);
-        toggle2.Change(value => _settings.ExportWithSRT = value);
+        TextMenu.OnOff exportWithSrt = new(Dialog.Clean("SCT_EXPORT_WITH_SRT"), _settings.ExportWithSRT);
+        exportWithSrt.Change(value => _settings.ExportWithSRT = value);
 
-        page.Add(slider1);
+        page.Add(exportMode);
         // The description is added right after its row so it appears under it.
-        slider1.AddDescription(page, Dialog.Clean("SCT_EXPORT_PATH"));
-        page.Add(toggle2);
-        toggle2.AddDescription(page, Dialog.Clean("SCT_EXPORT_WITH_SRT_DESC"));
+        exportMode.AddDescription(page, Dialog.Clean("SCT_EXPORT_PATH"));
+        page.Add(exportWithSrt);
+        exportWithSrt.AddDescription(page, Dialog.Clean("SCT_EXPORT_WITH_SRT_DESC"));
 
         // Export offers the metric groups plus toggles for individual export-only sections.
         Action refreshMetrics = AddMetricGroups(page, MetricOutput.Export);
@@ -77,9 +77,8 @@ public static class ModMenuOptions
         foreach (MetricToggles.Section section in MetricToggles.ExportSections)
         {
             TextMenu.OnOff toggle = new(Dialog.Clean(section.LabelKey), section.Get(_settings));
-            MetricToggles.Section s = section;
             // Each toggle writes only its own section's flag.
-            toggle.Change(on => s.Set(_settings, on));
+            toggle.Change(on => section.Set(_settings, on));
             page.Add(toggle);
             sections.Add((section, toggle));
         }
@@ -101,7 +100,7 @@ public static class ModMenuOptions
         Mod.MenuTools.TextMenuPage page = NewPage(menu, "SCT_GRAPH_OVERLAY");
             var presetList = new List<(string, Microsoft.Xna.Framework.Color)>();
             // One preset for every ColorChoice value, pairing its label with its colour; every
-            // colour wheel on this page is given the same array through Lv.
+            // colour wheel on this page is given the same array through AddColorWheel.
             presetList.AddRange(Enum.GetValues<ColorChoice>().Select(c => (EnumLabels.For(c), c.ToColor())));
             (string, Microsoft.Xna.Framework.Color)[] presets = presetList.ToArray();
 
@@ -113,19 +112,20 @@ public static class ModMenuOptions
 
             // Each wheel saves its choice as a hex string into its own setting as soon as it
             // changes.
-            Lv("SCT_ROOM_COLOR", palette.Room, hex => _settings.RoomColorHex = hex);
-            Lv("SCT_SEGMENT_COLOR", palette.Segment, hex => _settings.SegmentColorHex = hex);
-            Lv("SCT_PRIMARY_COLOR", palette.Primary, hex => _settings.PrimaryChartColorHex = hex);
-            Lv("SCT_SECONDARY_COLOR", palette.Secondary, hex => _settings.SecondaryChartColorHex = hex);
-            Lv("SCT_BEST_COLOR", palette.Best, hex => _settings.TrajectoryBestColorHex = hex);
-            Lv("SCT_LAST_COLOR", palette.Last, hex => _settings.TrajectoryLastColorHex = hex);
-            Lv("SCT_SOB_COLOR", palette.Sob, hex => _settings.TrajectorySobColorHex = hex);
-            Lv("SCT_TARGET_COLOR", palette.Target, hex => _settings.TargetColorHex = hex);
+            AddColorWheel("SCT_ROOM_COLOR", palette.Room, hex => _settings.RoomColorHex = hex);
+            AddColorWheel("SCT_SEGMENT_COLOR", palette.Segment, hex => _settings.SegmentColorHex = hex);
+            AddColorWheel("SCT_PRIMARY_COLOR", palette.Primary, hex => _settings.PrimaryChartColorHex = hex);
+            AddColorWheel("SCT_SECONDARY_COLOR", palette.Secondary, hex => _settings.SecondaryChartColorHex = hex);
+            AddColorWheel("SCT_BEST_COLOR", palette.Best, hex => _settings.TrajectoryBestColorHex = hex);
+            AddColorWheel("SCT_LAST_COLOR", palette.Last, hex => _settings.TrajectoryLastColorHex = hex);
+            AddColorWheel("SCT_SOB_COLOR", palette.Sob, hex => _settings.TrajectorySobColorHex = hex);
+            AddColorWheel("SCT_TARGET_COLOR", palette.Target, hex => _settings.TargetColorHex = hex);
             // Only Ahead and Behind get a pale swatch, made from the picked colour by the given
-            // ChartPalette function; Lv returns the button so the description can be chained on.
-            Lv("SCT_AHEAD_COLOR", palette.Ahead, hex => _settings.AheadColorHex = hex, ChartPalette.AheadPaleOf)
+            // ChartPalette function; AddColorWheel returns the button so the description can be
+            // chained on.
+            AddColorWheel("SCT_AHEAD_COLOR", palette.Ahead, hex => _settings.AheadColorHex = hex, ChartPalette.AheadPaleOf)
                 .AddDescription(page, Dialog.Clean("SCT_DELTA_COLOR_DESC"));
-            Lv("SCT_BEHIND_COLOR", palette.Behind, hex => _settings.BehindColorHex = hex, ChartPalette.BehindPaleOf)
+            AddColorWheel("SCT_BEHIND_COLOR", palette.Behind, hex => _settings.BehindColorHex = hex, ChartPalette.BehindPaleOf)
                 .AddDescription(page, Dialog.Clean("SCT_DELTA_COLOR_DESC"));
             page.Add(new DeltaColourPreview(Dialog.Clean("SCT_DELTA_PREVIEW")));
 
@@ -153,16 +153,16 @@ public static class ModMenuOptions
             // The slider counts steps of 17 ms, so 1 to 118 covers 17 to 2006 ms. The stored value
             // is divided and rounded to find the start position; for example 100 ms gives 5.88,
             // which rounds to 6, and the next change saves 6 × 17 = 102.
-            FormattedIntSlider slider2 = new(Dialog.Clean("SCT_TIME_LOSS_THRESHOLD"), BarsChart.MinThresholdFrames, BarsChart.MaxThresholdFrames,
+            FormattedIntSlider timeLossThreshold = new(Dialog.Clean("SCT_TIME_LOSS_THRESHOLD"), BarsChart.MinThresholdFrames, BarsChart.MaxThresholdFrames,
                 (int)Math.Round(_settings.TimeLossThresholdMs / (double)BarsChart.FrameMs), BarsChart.ThresholdText);
-            slider2.Change(v =>
+            timeLossThreshold.Change(v =>
             {
                 _settings.TimeLossThresholdMs = v * BarsChart.FrameMs;
                 // The ProblemRooms chart is cleared whenever the threshold changes.
                 GraphManager.ClearChart(GraphType.ProblemRooms);
             });
-            page.Add(slider2);
-            slider2.AddDescription(page, Dialog.Clean("SCT_TIME_LOSS_THRESHOLD_DESC"));
+            page.Add(timeLossThreshold);
+            timeLossThreshold.AddDescription(page, Dialog.Clean("SCT_TIME_LOSS_THRESHOLD_DESC"));
 
 
             page.Add(new TextMenu.SubHeader(Dialog.Clean("SCT_TRAJECTORY_WIDGET_HEADER")));
@@ -198,12 +198,12 @@ public static class ModMenuOptions
                     RebuildGraphSlots();
                 }));
             }
-            // Lv is a local function, so it can be defined after this line; every call to it has
-            // already run above.
+            // AddColorWheel is a local function, so it can be defined after this line; every call to
+            // it has already run above.
             page.Enter();
 
             // Adds a colour wheel row with the shared presets and, optionally, a pale swatch.
-            Mod.MenuTools.ColorWheelButton Lv(string labelId, Microsoft.Xna.Framework.Color current, Action<string> save,
+            Mod.MenuTools.ColorWheelButton AddColorWheel(string labelId, Microsoft.Xna.Framework.Color current, Action<string> save,
                 Func<Microsoft.Xna.Framework.Color, Microsoft.Xna.Framework.Color> pale = null)
             {
                 (string, Func<Microsoft.Xna.Framework.Color, Microsoft.Xna.Framework.Color>)[] paleSwatches =
@@ -246,12 +246,11 @@ public static class ModMenuOptions
                 // Each row shows and sets only the bit for the given output, so the Export and
                 // Overlay pages keep separate choices for the same metric.
                 TextMenu.OnOff toggle = new(Dialog.Clean(metric.LabelKey), MetricToggles.Get(_settings, metric, bit));
-                MetricDefinition m = metric;
                 toggle.Change(on =>
                 {
                     MetricToggles.Set(_settings, metric, bit, on);
                     // The Percentile row's own toggle turns its value slider on and off.
-                    if (m == percentile)
+                    if (metric == percentile)
                         percentileValue.Disabled = !on;
                     // Any toggle change invalidates the engine's settings hash.
                     MetricEngine.InvalidateSettingsHash();

@@ -95,8 +95,8 @@ public static class MetricHelper
         // Freedman–Diaconis width, 2·IQR·n^(-1/3), then capped at 10% of the fastest time and
         // floored at 170000 ticks; expects a non-empty ascending list. Example: n=8, Q1=1,000,000,
         // Q3=1,400,000 gives 400,000, capped to 100,000, then raised to 170000.
-        double q1 = (double)ComputePercentile(sorted, 25);
-        double q3 = (double)ComputePercentile(sorted, 75);
+        double q1 = ComputePercentile(sorted, 25);
+        double q3 = ComputePercentile(sorted, 75);
 
         double width = 2.0 * (q3 - q1) * Math.Pow(sorted.Count, -1.0 / 3.0);
 
@@ -145,9 +145,9 @@ public static class MetricHelper
     /// five values at p=30 give index 1.2, so the result is v1 + 0.2·(v2−v1), rounded to whole
     /// ticks. Empty input gives zero and out-of-range percentiles are clamped to 0..100.
     /// </summary>
-    public static TimeTicks ComputePercentile(IList<TimeTicks> sortedValues, int _percentile)
+    public static TimeTicks ComputePercentile(IList<TimeTicks> sortedValues, int percent)
     {
-        double percentile = _percentile;
+        double percentile = percent;
         int count = sortedValues.Count;
         if (count == 0)
             return TimeTicks.Zero;
@@ -167,8 +167,7 @@ public static class MetricHelper
 
         // Linear interpolation
         double frac = index - lower;
-        long val = (long)Math.Round(sortedValues[lower].Ticks + frac * (sortedValues[upper].Ticks - sortedValues[lower].Ticks));
-        return new TimeTicks(val);
+        return new TimeTicks((long)Math.Round(sortedValues[lower].Ticks + frac * (sortedValues[upper].Ticks - sortedValues[lower].Ticks)));
     }
 
     /// <summary>
@@ -184,7 +183,7 @@ public static class MetricHelper
         double sumX = 0, sumY = 0, sumXY = 0, sumX2 = 0;
         for (int i = 0; i < n; i++)
         {
-            double x = (double)i + 1;
+            double x = i + 1;
             double y = values[i].Ticks;
             sumX += x;
             sumY += y;
@@ -239,7 +238,7 @@ public static class MetricHelper
 
         foreach (var x in values)
         {
-            double dev = (double)x - mean;
+            double dev = x - mean;
             double d2 = dev * dev;
             m2 += d2;
             m3 += d2 * dev;
@@ -359,8 +358,8 @@ public static class MetricHelper
             // Keeps the two tallest peaks, then orders them by bin so the first one is always the
             // faster time.
             var topTwo = peaks.OrderByDescending(p => p.Count).Take(2).OrderBy(p => p.Index).ToList();
-            fpVal = GetRefinedPeak(topTwo[0].Index, bins, (double)min, actualWidth);
-            spVal = GetRefinedPeak(topTwo[1].Index, bins, (double)min, actualWidth);
+            fpVal = GetRefinedPeak(topTwo[0].Index, bins, min, actualWidth);
+            spVal = GetRefinedPeak(topTwo[1].Index, bins, min, actualWidth);
         }
         else if (noDominant)
         {
@@ -374,7 +373,7 @@ public static class MetricHelper
             var top = peaks.OrderByDescending(p => p.Count).First();
             // A single peak is stored as both fast and slow value, so the split below puts every
             // run in the fast cluster.
-            fpVal = spVal = GetRefinedPeak(top.Index, bins, (double)min, actualWidth);
+            fpVal = spVal = GetRefinedPeak(top.Index, bins, min, actualWidth);
         }
 
         // 5. Build Peak Metrics
@@ -383,10 +382,10 @@ public static class MetricHelper
         foreach (var t in times)
         {
             // Each run goes to the nearer peak, and ties go to the fast cluster.
-            if (!detected || Math.Abs((double)t - fpVal) <= Math.Abs((double)t - spVal))
-                fastWork.Add((double)t);
+            if (!detected || Math.Abs(t - fpVal) <= Math.Abs(t - spVal))
+                fastWork.Add(t);
             else
-                slowWork.Add((double)t);
+                slowWork.Add(t);
         }
 
         var report = new PeakReport
@@ -510,7 +509,7 @@ public static class MetricHelper
     }
 
     // ---------------------------
-    // RunView Logic
+    // Segment Logic
     // ---------------------------
     public static List<TimeTicks> SortedSegmentValues(PracticeSession session, MetricContext context) =>
         context.GetOrCompute("segment_values_sorted", () => session.GetSegmentTimes().OrderBy(t => t).ToList());
@@ -563,7 +562,7 @@ public static class MetricHelper
         context.GetOrCompute("resetRate_segment", () => (double)session.TotalDnfs / session.TotalAttempts);
 
     // ---------------------------
-    // RunView Room Logic
+    // Room Logic
     // ---------------------------
     public static RoomStats RoomStatsOf(PracticeSession session, MetricContext context)
         => context.GetOrCompute("room_stats", () => RoomStats.Of(session, session.RoomCount));

@@ -36,8 +36,8 @@ public static class DataExporter
         if (SpeebrunConsistencyTrackerModule.Settings.ExportMode == ExportChoice.File)
         {
             string path = Path.Combine(ExportFolder, ExportName.For("Session", DateTime.Now, ".csv"));
-            byte[] text = Encoding.UTF8.GetBytes(ExportText(session, Csv.FileSeparator));
-            SpeebrunConsistencyTrackerModule.PopupMessage(ExportFile.TryWrite(path, file => file.Write(text), out Exception error)
+            byte[] bytes = Encoding.UTF8.GetBytes(ExportText(session, Csv.FileSeparator));
+            SpeebrunConsistencyTrackerModule.PopupMessage(ExportFile.TryWrite(path, file => file.Write(bytes), out Exception error)
                 ? DialogText.Format("SCT_POPUP_EXPORTED_FILE_FMT", Path.GetFullPath(path))
                 : DialogText.Format("SCT_POPUP_EXPORT_FAILED_FMT", error.Message));
         }
