@@ -78,9 +78,8 @@ internal sealed class AxisZoom {
         if (!Zoomed) {
             return;
         }
-        double whole = 1;
         From = 0;
-        To = whole;
+        To = 1;
         Changed = true;
     }
 
@@ -114,10 +113,8 @@ internal sealed class AxisZoom {
                 // Example: a 100-pixel drag right on a 400-pixel plot with span 0.4 gives a gap of
                 // -0.1, moving the window from 0.2..0.6 to 0.1..0.5.
                 double gap = -drag / length * span;
-                double from = From + gap;
-                double to = To + gap;
-                From = from;
-                To = to;
+                From += gap;
+                To += gap;
                 // Clamp keeps the span while pulling a window that drifted past either end back
                 // inside.
                 Clamp(span);
@@ -143,10 +140,8 @@ internal sealed class AxisZoom {
             // At the narrowest or the whole span the target equals the span, so nothing changes.
             if (target != span) {
                 double keep = (at - From) / span;
-                double to = at - keep * target + target;
-                double from = at - keep * target;
-                From = from;
-                To = to;
+                From = at - keep * target;
+                To = at - keep * target + target;
                 Clamp(target);
                 Changed = true;
             }
@@ -173,15 +168,12 @@ internal sealed class AxisZoom {
     /// </summary>
     private void Clamp(double span) {
         if (From < 0) {
-            double to = span;
             From = 0;
-            To = to;
+            To = span;
         }
         if (To > 1) {
-            double sweep = 1 - span;
-            double whole = 1;
-            From = sweep;
-            To = whole;
+            From = 1 - span;
+            To = 1;
         }
         From = Math.Max(0, From);
         To = Math.Min(1, To);

@@ -109,7 +109,7 @@ internal sealed class Numbers : IValueKind<double> {
                 // (-1) = 2.
                 int decimals = Decimals(mantissa, exponent);
                 for (long i = 0; i < count; i++) {
-                    double value = ((double)(first + i)) * step;
+                    double value = (first + i) * step;
                     // Rounding to the step's decimals turns products like 3 * 0.1 =
                     // 0.30000000000000004 into 0.3.
                     value = (decimals <= 15 ? Math.Round(value, decimals) : value) + 0; // +0 normalises -0

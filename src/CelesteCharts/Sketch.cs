@@ -39,7 +39,7 @@ internal sealed class Sketch
         _marks[Count++] = mark;
     }
 
-    // ...and the result can be offset on the way in.
+    // Adds another sketch's marks, offset by dx, dy on the way in.
     public void Add(Sketch other, float dx = 0f, float dy = 0f)
     {
         foreach (Mark mark in other.Marks)

@@ -207,7 +207,6 @@ internal sealed class BarsChart : SketchChart
             GameCanvas.ToRgba(ChartPalette.Current.PrimaryFill),
             GameCanvas.ToRgba(ChartPalette.Current.SecondaryFill)
         };
-        var labelStyle = style;
         var small = SctChartStyle.Small(style);
 
         if (_shape == Shape.GroupedTime)
@@ -239,15 +238,15 @@ internal sealed class BarsChart : SketchChart
         DrawHiddenStubs(_bands);
 
         DrawAxisLines(false);
-        Paint.BandLabels(Scrolled, _bands, _labels, Plot.Bottom, labelStyle,
+        Paint.BandLabels(Scrolled, _bands, _labels, Plot.Bottom, style,
             Columns.Scrolls ? LabelFit.Stagger : LabelFit.Shorten);
 
         var names = new[] { _primaryLabel, _secondaryLabel };
         // The legend's right edge lines up with the plot's right edge, below the band labels.
         Paint.Legend(Sketch,
-            Plot.Right - Paint.LegendWidth(Sketch, names, labelStyle),
+            Plot.Right - Paint.LegendWidth(Sketch, names, style),
             Plot.Bottom + 55,
-            names, colours, labelStyle);
+            names, colours, style);
     }
 
     /// <summary>
@@ -363,9 +362,9 @@ internal sealed class BarsChart : SketchChart
         // The previous chart's footer objects replace the freshly built ones, so the slider's
         // value, drag state and pending save carry over. This happens only when both charts have a
         // footer.
-        if (_foot is not null && previous is BarsChart { _foot: not null } first)
+        if (_foot is not null && previous is BarsChart { _foot: not null } old)
             (_foot, _threshold, _thresholdValue, _unsaved) =
-                (first._foot, first._threshold, first._thresholdValue, first._unsaved);
+                (old._foot, old._threshold, old._thresholdValue, old._unsaved);
     }
 
     protected override void DrawOwnControls()

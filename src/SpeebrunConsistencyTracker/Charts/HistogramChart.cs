@@ -78,8 +78,7 @@ internal sealed class HistogramChart : SketchChart
         if (_times.Count == 0) return;
         // BinsOf treats the first and last elements as the fastest and slowest times, so the array
         // must be ascending.
-        List<TimeTicks> sorted = _times.OrderBy(t => t).ToList();
-        TimeTicks[] ordered = sorted.ToArray();
+        TimeTicks[] ordered = _times.OrderBy(t => t).ToArray();
         _median = MetricHelper.ComputePercentile(ordered, 50).Ticks;
         (_bins, _counts) = BinsOf(ordered);
     }

@@ -188,9 +188,8 @@ internal sealed class HistogramWallChart : SketchChart {
         Paint.SparkBars(_content, plot, Numbers.Integers, heights, min: 0,
             max: Math.Max(1, counts.Tallest),
             colour: GameCanvas.ToRgba(segment ? palette.SegmentFill : palette.RoomFill));
-        var times = Durations.Times;
         // The x scale spans from the first bin's lower edge to the last bin's upper edge.
-        Scale<long> x = new(times, bins.All[0].Lower, bins.All[^1].Upper, plot.X, plot.Right);
+        Scale<long> x = new(Durations.Times, bins.All[0].Lower, bins.All[^1].Upper, plot.X, plot.Right);
         float median = MathF.Round(x.At(MetricHelper.ComputePercentile(sorted, 50).Ticks));
         // The median line is clamped so that one falling on the right edge still draws inside the
         // plot.

@@ -8,7 +8,7 @@ using Celeste.Mod.SpeebrunConsistencyTracker.Domain.Time;
 
 namespace Celeste.Mod.SpeebrunConsistencyTracker.Charts;
 
-// The room columns the bar chart and the heatmap share: the rooms that have times, in order.
+// The scatter chart's room columns: the rooms that have times, in order.
 internal static class RoomColumns {
     public static List<int> WithTimes<T>(IReadOnlyList<List<T>> rooms) {
         List<int> columns = [];

@@ -284,15 +284,13 @@ internal abstract class RoomColumnsChart : SketchChart {
         for (int i = 0; i <= Rooms; i++)
             ends[i] = i < Rooms ? "" : Dialog.Clean("SCT_CHART_SEGMENT");
 
-        Sketch rooms = Scrolled;
-        Paint.BandLabels(rooms, Bands.Scrolling, labels, Plot.Bottom, style, Columns.Scrolls ? LabelFit.Shorten : LabelFit.Thin);
-        Sketch segment = Sketch;
+        Paint.BandLabels(Scrolled, Bands.Scrolling, labels, Plot.Bottom, style, Columns.Scrolls ? LabelFit.Shorten : LabelFit.Thin);
         // When the columns scroll, the segment is labelled inside its own fixed area on the
         // unscrolled sketch; otherwise it is labelled as the last band with staggered placement.
         if (Columns.Scrolls)
-            Paint.BandLabels(segment, new Bands(1, SegmentArea.X, SegmentArea.Width, 0.7f, false, 0f), [ends[Rooms]], Plot.Bottom, style, LabelFit.Shorten);
+            Paint.BandLabels(Sketch, new Bands(1, SegmentArea.X, SegmentArea.Width, 0.7f, false, 0f), [ends[Rooms]], Plot.Bottom, style, LabelFit.Shorten);
         else
-            Paint.BandLabels(segment, Bands, ends, Plot.Bottom, style, LabelFit.Stagger);
+            Paint.BandLabels(Sketch, Bands, ends, Plot.Bottom, style, LabelFit.Stagger);
     }
 
     protected override void DrawOver() {

@@ -475,10 +475,9 @@ internal sealed class ScatterChart : RoomColumnsChart {
 			return;
 		}
 		// A light square centred on the dot.
-		const float size = DotSize;
 		Hover.Clear();
 		// The square's side is twice DotSize, centred on the dot's displayed place.
-		Hover.Fill(new Area(MathF.Round(ShownX(dot) - size), MathF.Round(ShownY(dot) - size), 2f * size, 2f * size),
+		Hover.Fill(new Area(MathF.Round(ShownX(dot) - DotSize), MathF.Round(ShownY(dot) - DotSize), 2f * DotSize, 2f * DotSize),
 			Rgba.White.Times(0.9f));
 		GameCanvas.Draw(Hover);
 	}
