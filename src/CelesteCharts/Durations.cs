@@ -92,11 +92,11 @@ namespace Celeste.Mod.CelesteCharts
             double value = min + fraction * ((double)max - min);
 
             // values past the ends of long saturate rather than wrap
-            if (value >= 9.223372036854776E+18)
+            if (value >= long.MaxValue)
             {
                 return long.MaxValue;
             }
-            if (value <= -9.223372036854776E+18)
+            if (value <= long.MinValue)
             {
                 return long.MinValue;
             }

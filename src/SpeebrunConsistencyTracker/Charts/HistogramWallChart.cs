@@ -118,8 +118,8 @@ internal sealed class HistogramWallChart : SketchChart {
         _foot.Place(Sketch.Metrics, style, Panel.X + Panel.Width / 2f, Panel.Bottom - 6f, 0.5f, 1f, Panel);
         // The rooms' scale; the segment tile keeps its own.
         _axis = WallAxis.Of(ChartOptions.WallScale, _sorted[1..], Durations.CelesteFrameTicks);
-        float footTop = Panel.Bottom - _foot.Bounds.Y + 6f;
-        float bottom = Math.Max(20f, footTop);
+        float footSpace = Panel.Bottom - _foot.Bounds.Y + 6f;
+        float bottom = Math.Max(20f, footSpace);
         // The window starts 68 below the panel top and ends above the foot bar, keeping at least
         // 20 at the bottom.
         _window = new(Panel.X + 20f, Panel.Y + 68f, Panel.Width - 40f, Panel.Height - 68f - bottom);
