@@ -218,8 +218,7 @@ internal sealed class BarsChart : SketchChart
             // of 170000 and never below 170000. For example, a max of 1,200,000 becomes 1,300,000,
             // which rounds to 1,360,000.
             const long frame = Durations.CelesteFrameTicks;
-            var top = Math.Max(frame, (max + max / 12 + frame - 1) / frame
-                * frame);
+            var top = Math.Max(frame, (max + max / 12 + frame - 1) / frame * frame);
             var yt = new Scale<long>(Durations.Times, 0, top, Plot.Bottom, Plot.Y);
             Paint.YAxis(Sketch, Plot, yt.Ticks(13), style);
             // Bars are skipped when every visible value is zero or every column is hidden.

@@ -477,8 +477,8 @@ internal sealed class ScatterChart : RoomColumnsChart {
 		// A light square centred on the dot.
 		Hover.Clear();
 		// The square's side is twice DotSize, centred on the dot's displayed place.
-		Hover.Fill(new Area(MathF.Round(ShownX(dot) - DotSize), MathF.Round(ShownY(dot) - DotSize), 2f * DotSize, 2f * DotSize),
-			Rgba.White.Times(0.9f));
+		Hover.Fill(new Area(MathF.Round(ShownX(dot) - DotSize), MathF.Round(ShownY(dot) - DotSize),
+			2f * DotSize, 2f * DotSize), Rgba.White.Times(0.9f));
 		GameCanvas.Draw(Hover);
 	}
 }

@@ -153,7 +153,8 @@ public static class ModMenuOptions
             // The slider counts steps of 17 ms, so 1 to 118 covers 17 to 2006 ms. The stored value
             // is divided and rounded to find the start position; for example 100 ms gives 5.88,
             // which rounds to 6, and the next change saves 6 × 17 = 102.
-            FormattedIntSlider timeLossThreshold = new(Dialog.Clean("SCT_TIME_LOSS_THRESHOLD"), BarsChart.MinThresholdFrames, BarsChart.MaxThresholdFrames,
+            FormattedIntSlider timeLossThreshold = new(Dialog.Clean("SCT_TIME_LOSS_THRESHOLD"),
+                BarsChart.MinThresholdFrames, BarsChart.MaxThresholdFrames,
                 (int)Math.Round(_settings.TimeLossThresholdMs / (double)BarsChart.FrameMs), BarsChart.ThresholdText);
             timeLossThreshold.Change(v =>
             {
